@@ -441,7 +441,7 @@ namespace FenveZa.CommsServer
                     {
                         // Any status other than OK marks the whole node bad, and the values in the
                         // reply are not used.
-                        if (status == T_RESPONSE_STATUS.OK_RESPONSE_STATUS)
+                        if (status == T_RESPONSE_STATUS.OK)
                         {
                             ProcessReceive(address, request, response);
                             IndicateGoodNode(address);

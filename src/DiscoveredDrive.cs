@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using FenveZa.EcmpPort;
-using FenveZa.EcmpPort.Options;
 
 namespace FenveZa.CommsServer
 {

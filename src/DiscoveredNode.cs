@@ -1,4 +1,3 @@
-using FenveZa.EcmpPort;
 
 namespace FenveZa.CommsServer
 {

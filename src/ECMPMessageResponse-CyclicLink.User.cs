@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Net;
-using FenveZa.Common.ECMP;
 using FenveZa.CommsServer.Internal;
 
 namespace FenveZa.CommsServer

@@ -1,5 +1,4 @@
 using System;
-using FenveZa.Common.ECMP;
 using FenveZa.CommsServer.Internal;
 
 namespace FenveZa.CommsServer

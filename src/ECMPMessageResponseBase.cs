@@ -1,5 +1,4 @@
 using System;
-using FenveZa.Common.ECMP;
 
 namespace FenveZa.CommsServer
 {

@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
-using FenveZa.EcmpPort.Helpers;
-using FenveZa.EcmpPort;
 using FenveZa.CommsServer;
-using FenveZa.CommsServer.Common;
-using FenveZa.CommsServer.EcmpLogHelpers;
 
 namespace FenveZa.CommsServer
 {

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FenveZa.CommsServer;
-using FenveZa.EcmpPort;
 using System.Collections.ObjectModel;
-using FenveZa.EcmpPort.Helpers;
 
 namespace FenveZa.CommsServer
 {

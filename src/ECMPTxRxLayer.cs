@@ -150,7 +150,7 @@ namespace FenveZa.CommsServer
 
                     // Tell comms server to start in ecmp modbus mode
                     if (meCMP.SetParameters(CTCOMMSSERVERLib.T_ECMP_PROTOCOL.enm_PROTOCOL_ECMP_RTU,
-                                          CommsServerUserID, ComPort, BaudRate) != 
+                                          CommsServerUserID, ComPort, (enmKnBaudRates)BaudRate) != 
                                           CTCOMMSSERVERLib.enmKnReturnCodes.enm_KN_RETURN_OK)
                     {
                         Trace.WriteLine("ECMPTxRxLayer: Failed to set parameters for RTU.");

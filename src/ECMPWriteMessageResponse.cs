@@ -36,7 +36,7 @@ namespace FenveZa.CommsServer
                     statuses.Add(paramStatus); 
                     // Only a non negative overall status is replaced, so the first negative status
                     // sticks and later ones leave it alone.
-                    if (paramStatus != T_PARAMETER_ACCESS_STATUS.SUCCESS && TheResponse.Response.OverallStatus >= 0)
+                    if (paramStatus != T_PARAMETER_ACCESS_STATUS.OK && TheResponse.Response.OverallStatus >= 0)
                         // overall status takes the first failing status
                         TheResponse.Response.OverallStatus = paramStatus;
                 }

@@ -247,33 +247,6 @@ namespace FenveZa.CommsServer
         }
     };
 
-    public class ECMPObjectInfoResponse : ECMPUserResponse
-    {
-        public ECMPObjectInfoRequest Request { get; set; }                      //Parameter to write
-        public T_INFO_TYPE InfoType { get; set; }                               //the type of response
-        public int ParamFormat { get; set; }                                    //is data type is param format
-        public int MenuValue { get; set; }                                      //is data type is menu min/max or first menu or last menu
-        public T_PARAMETER_ACCESS_DATA DataType { get; set; }                   //is data type is data type
-        public int ParamUnitsId { get; set; }                                   //the id of the parameter units
-        public string ParamUnits { get; set; }                                  //the parameter units
-        public ParameterValue ParamValue { get; set; }                          //is data type is param min/max
-        public ushort MenuVersion { get; set; }
-        public uint MenuCRC { get; set; }
-        public struct DatabaseVersionInfo
-        {
-            public ushort CoreVersion;
-            public uint CoreCRC;
-            public ushort CustomisationVersion;
-            public uint CustomisationCRC;
-        }
-        public DatabaseVersionInfo DatabaseVersion { get; set; }
-
-        public ECMPObjectInfoResponse(ECMPObjectInfoRequest TheRequest)
-        {
-            Request = TheRequest;
-        }
-    };
-
 /*****************************************************************************************************/
 //identify Drive message
 /*****************************************************************************************************/
@@ -335,7 +308,7 @@ namespace FenveZa.CommsServer
         public static ECMPIdentifyMessageResponse CreateFrom(byte[] frame, int from, int length)
         {
             // The frame holds a category byte and one skipped byte. Product type and derivative
-            // follow only for CATEGORY_SOL. Then come a 16-bit option id, the attribute count, and
+            // follow only for a DRIVE. Then come a 16-bit option id, the attribute count, and
             // an id and value for each attribute.
             ECMPIdentifyMessageResponse response = new ECMPIdentifyMessageResponse
             {
@@ -348,7 +321,7 @@ namespace FenveZa.CommsServer
 
             // For other categories these two bytes are absent, so ProductType and DriveDerivative
             // stay 0.
-            if (response.Response.Category == T_IDENTIFY_CATEGORY.CATEGORY_SOL)
+            if (response.Response.Category == T_IDENTIFY_CATEGORY.DRIVE)
             {
                 response.Response.ProductType = (int)(frame[from]);
                 from++;

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Diagnostics;
-using FenveZa.Common;
-using FenveZa.CommsEngineECMP;
 using System.Windows.Forms;
 
 namespace FenveZa.CommsServer
@@ -1656,7 +1654,7 @@ namespace FenveZa.CommsServer
 		private void mEngine_ECMPFail(ECMPTxRxLayer sender,
 			ECMPTxRxLayer.T_FAIL_TYPE FailType)
 		{
-			if (FailType == ECMPTxRxLayer.T_FAIL_TYPE.RESPONSE_TIMED_OUT)
+			if (FailType == ECMPTxRxLayer.T_FAIL_TYPE.TIMEOUT)
 			{
 				mPortCommand.SetCommand(
 					PortServerCommand.T_COMMAND.TIMEOUT);

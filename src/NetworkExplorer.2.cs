@@ -286,7 +286,7 @@ namespace FenveZa.CommsServer
                 }
                 Protocol theProtocol = Protocol.EthernetProtocol();                     // define the protocol
                 T_STATUS status = _commsUser.Go(theProtocol);                           // start us up
-                if (status != T_STATUS.STATUS_OK)
+                if (status != T_STATUS.OK)
                 {
                     throw new CommsServerException(String.Format("Failed to start comms: {0}", status));
                 }
@@ -373,7 +373,7 @@ namespace FenveZa.CommsServer
                                                         // A node is reported only if the serial-number
                                                         // identify succeeds. The device-name request is
                                                         // optional, and a failure leaves DriveName unset.
-                                                        if (idStatus == T_RESPONSE_STATUS.COMMS_OK)
+                                                        if (idStatus == T_RESPONSE_STATUS.OK)
                                                         {
                                                             possibleDrive.DriveType = identity.ProductType;
                                                             possibleDrive.Derivative = identity.DriveDerivative;
@@ -388,7 +388,7 @@ namespace FenveZa.CommsServer
                                                                                                            .DEVICE_NAME
                                                                                                    }),
                                                                                            out identity);
-                                                            if (idStatus == T_RESPONSE_STATUS.COMMS_OK &&
+                                                            if (idStatus == T_RESPONSE_STATUS.OK &&
                                                                 identity.AttributeData != null)
                                                             {
                                                                 possibleDrive.DriveName =
@@ -434,7 +434,7 @@ namespace FenveZa.CommsServer
                                                                         new ECMPIdentifyRequest(
                                                                             new[] { T_IDENTIFY_ATTRIBUTE.SERIAL_NUMBER }),
                                                                         out identity);
-                                                if (idStatus == T_RESPONSE_STATUS.COMMS_OK)
+                                                if (idStatus == T_RESPONSE_STATUS.OK)
                                                 {
                                                     possibleDrive.DriveType = identity.ProductType;
                                                     possibleDrive.Derivative = identity.DriveDerivative;
@@ -445,7 +445,7 @@ namespace FenveZa.CommsServer
                                                                             new ECMPIdentifyRequest(
                                                                                 new[] { T_IDENTIFY_ATTRIBUTE.DEVICE_NAME }),
                                                                             out identity);
-                                                    if (idStatus == T_RESPONSE_STATUS.COMMS_OK &&
+                                                    if (idStatus == T_RESPONSE_STATUS.OK &&
                                                         identity.AttributeData != null)
                                                     {
                                                         possibleDrive.DriveName = identity.AttributeData.Trim();
@@ -464,7 +464,7 @@ namespace FenveZa.CommsServer
                                     if (useExplorerOptions)
                                     {
                                         var firstAdapter = new NetworkInterfaceData(thisAdapter);
-                                        foreach (IUnconfiguredNode possibleUnconfigured in ((IUnconfiguredNodes)explorer.UnconfiguredNodes))
+                                        foreach (CTCOMMSSERVERLib.IUnconfiguredNode possibleUnconfigured in ((IUnconfiguredNodes)explorer.UnconfiguredNodes))
                                         {
                                             // Unconfigured nodes named SM-Ethernet are never
                                             // listed or probed.
@@ -502,11 +502,11 @@ namespace FenveZa.CommsServer
                                                                                                                          .SERIAL_NUMBER
                                                                                                                  }),
                                                                                                          out identity);
-                                                        // This path also needs CATEGORY_OK, so a reply that
+                                                        // This path also needs the DRIVE category, so a reply that
                                                         // does not identify a drive leaves the node listed
                                                         // as unconfigured.
-                                                        if (idStatus == T_RESPONSE_STATUS.COMMS_OK &&
-                                                            identity.Category == T_IDENTIFY_RESPONSE_CATEGORY.CATEGORY_OK)
+                                                        if (idStatus == T_RESPONSE_STATUS.OK &&
+                                                            identity.Category == T_IDENTIFY_CATEGORY.DRIVE)
                                                         {
                                                             possibleDrive.DriveType = identity.ProductType;
                                                             possibleDrive.Derivative = identity.DriveDerivative;
@@ -521,7 +521,7 @@ namespace FenveZa.CommsServer
                                                                                                            .DEVICE_NAME
                                                                                                    }),
                                                                                            out identity);
-                                                            if (idStatus == T_RESPONSE_STATUS.COMMS_OK)
+                                                            if (idStatus == T_RESPONSE_STATUS.OK)
                                                             {
                                                                 if (identity.AttributeData != null)
                                                                 {
@@ -768,7 +768,7 @@ namespace FenveZa.CommsServer
             T_RESPONSE_STATUS Status = _commsUser.Read(Address, new ECMPReadRequest(ParamsWeWant), out PossibleOptions);
             // Values are matched to requests by position, so the reply must hold exactly one value
             // per request. Otherwise it returns false and no options are added.
-            if (Status == T_RESPONSE_STATUS.COMMS_OK && PossibleOptions != null && PossibleOptions.ParameterValues.Count == ParamsWeWant.Count)
+            if (Status == T_RESPONSE_STATUS.OK && PossibleOptions != null && PossibleOptions.ParameterValues.Count == ParamsWeWant.Count)
             {
                 int item = 0;
                 foreach (ParameterValueAndStatus Val in PossibleOptions.ParameterValues)
@@ -846,25 +846,25 @@ namespace FenveZa.CommsServer
             T_RESPONSE_STATUS status = _commsUser.Read(address, new ECMPReadRequest(paramIdsOfInterest), out resp);
             // If the read fails or the count differs, all fields stay empty and DHCP stays false,
             // but an address is still returned.
-            if (status == T_RESPONSE_STATUS.COMMS_OK && resp != null && resp.ParameterValues.Count == paramIdsOfInterest.Count)
+            if (status == T_RESPONSE_STATUS.OK && resp != null && resp.ParameterValues.Count == paramIdsOfInterest.Count)
             {
-                if (resp.ParameterValues[0].Status == T_PARAMETER_STATUS.ACCESS_OK)
+                if (resp.ParameterValues[0].Status == T_PARAMETER_ACCESS_STATUS.OK)
                 {
                     // IPAddress(long) takes the first octet from the lowest byte, so the value is
                     // byte-swapped first. For example, 0xC0A80001 swaps to 0x0100A8C0, which
                     // prints as 192.168.0.1.
                     Netmask = new IPAddress(ByteManipulators.SwapByteOrder(resp.ParameterValues[0].Value.UINTData)).ToString();
                 }
-                if (resp.ParameterValues[1].Status == T_PARAMETER_STATUS.ACCESS_OK)
+                if (resp.ParameterValues[1].Status == T_PARAMETER_ACCESS_STATUS.OK)
                 {
                     Gateway = new IPAddress(ByteManipulators.SwapByteOrder(resp.ParameterValues[1].Value.UINTData)).ToString();
                 }
-                if (resp.ParameterValues[2].Status == T_PARAMETER_STATUS.ACCESS_OK)
+                if (resp.ParameterValues[2].Status == T_PARAMETER_ACCESS_STATUS.OK)
                 {
                     // DHCP counts as enabled only when the value is exactly 1.
                     DHCP = resp.ParameterValues[2].Value.UINTData == 1;
                 }
-                if (resp.ParameterValues[3].Status == T_PARAMETER_STATUS.ACCESS_OK)
+                if (resp.ParameterValues[3].Status == T_PARAMETER_ACCESS_STATUS.OK)
                 {
                     // On little-endian x86, byte 0 is least significant, so bytes 5 down to 0
                     // print the low 48 bits most significant first. For example,
@@ -872,7 +872,7 @@ namespace FenveZa.CommsServer
                     byte[] macBytes = BitConverter.GetBytes(resp.ParameterValues[3].Value.UINT64Data);
                     Mac = String.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}", macBytes[5], macBytes[4], macBytes[3], macBytes[2], macBytes[1], macBytes[0]);
                 }
-                if (resp.ParameterValues[4].Status == T_PARAMETER_STATUS.ACCESS_OK)
+                if (resp.ParameterValues[4].Status == T_PARAMETER_ACCESS_STATUS.OK)
                 {
                     uint SerialNumber;
                     // The IP may arrive as a signed value. The cast keeps the same 32 bits, so
@@ -908,7 +908,7 @@ namespace FenveZa.CommsServer
             T_RESPONSE_STATUS Status = _commsUser.Identify(Address,
                                                            new ECMPIdentifyRequest(new[] { T_IDENTIFY_ATTRIBUTE.SERIAL_NUMBER }),
                                                            out Identity);
-            if (Status == T_RESPONSE_STATUS.COMMS_OK)
+            if (Status == T_RESPONSE_STATUS.OK)
             {
                 var possibleDrive = new DiscoveredDrive(relevantProtocol, Address)
                                         {
@@ -920,7 +920,7 @@ namespace FenveZa.CommsServer
                 Status = _commsUser.Identify(Address,
                                              new ECMPIdentifyRequest(new[] { T_IDENTIFY_ATTRIBUTE.DEVICE_NAME }),
                                              out Identity);
-                if (Status == T_RESPONSE_STATUS.COMMS_OK && Identity.AttributeData != null)
+                if (Status == T_RESPONSE_STATUS.OK && Identity.AttributeData != null)
                 {
                     possibleDrive.DriveName = Identity.AttributeData.Trim();
                 }
@@ -1003,7 +1003,7 @@ namespace FenveZa.CommsServer
                 // Serial is searched before Ethernet. The RTU nodes are therefore added first,
                 // which the duplicate removal relies on when it picks which entry to keep.
                 if (_arguments.OnProtocol == NetworkExplorerArguments.T_EXPLORE.ALL
-                    || _arguments.OnProtocol == NetworkExplorerArguments.T_EXPLORE.ONLY_SERIAL)
+                    || _arguments.OnProtocol == NetworkExplorerArguments.T_EXPLORE.RTU)
                 {
                     ExploreRTU();
                 }

@@ -117,18 +117,18 @@ namespace FenveZa.CommsServer
             switch (AddressingScheme)
             {
                 case T_PARAMETER_ADDRESSING_SCHEME.STANDARD:
-                    Comms.ByteManipulators.ToBigEndianBytesINT16(frame, ref from, Menu);
-                    Comms.ByteManipulators.ToBigEndianBytesINT16(frame, ref from, Parameter);
+                    ByteManipulators.ToBigEndianBytesINT16(frame, ref from, Menu);
+                    ByteManipulators.ToBigEndianBytesINT16(frame, ref from, Parameter);
                     break;
                 case T_PARAMETER_ADDRESSING_SCHEME.SLOT_SPECIFIC:
                     // A negative slot is sent as 0xFF. Convert.ToByte throws for slots above 255.
                     frame[from++] = Convert.ToByte((Slot < 0) ? 0xFF : Slot);
-                    Comms.ByteManipulators.ToBigEndianBytesINT16(frame, ref from, Menu);
-                    Comms.ByteManipulators.ToBigEndianBytesINT16(frame, ref from, Parameter);
+                    ByteManipulators.ToBigEndianBytesINT16(frame, ref from, Menu);
+                    ByteManipulators.ToBigEndianBytesINT16(frame, ref from, Parameter);
                     break;
                 case T_PARAMETER_ADDRESSING_SCHEME.PARAMETER_BLOCK:
-                    Comms.ByteManipulators.ToBigEndianBytesINT16(frame, ref from, Menu);
-                    Comms.ByteManipulators.ToBigEndianBytesINT16(frame, ref from, Parameter);
+                    ByteManipulators.ToBigEndianBytesINT16(frame, ref from, Menu);
+                    ByteManipulators.ToBigEndianBytesINT16(frame, ref from, Parameter);
                     // The block count is sent as one byte here, but FromBytes reads it back as a
                     // 16-bit value.
                     frame[from++] = Convert.ToByte(BlockCount);
@@ -164,26 +164,26 @@ namespace FenveZa.CommsServer
             {
                 case T_PARAMETER_ADDRESSING_SCHEME.STANDARD:
                     {
-                        Comms.ByteManipulators.FromBigEndianBytesINT16(frame, ref from, out menu);
-                        Comms.ByteManipulators.FromBigEndianBytesINT16(frame, ref from, out parameter);
+                        ByteManipulators.FromBigEndianBytesINT16(frame, ref from, out menu);
+                        ByteManipulators.FromBigEndianBytesINT16(frame, ref from, out parameter);
                         id = new ParameterID(menu, parameter);
                     }
                     break;
                 case T_PARAMETER_ADDRESSING_SCHEME.SLOT_SPECIFIC:
                     {
                         slot = frame[from++];
-                        Comms.ByteManipulators.FromBigEndianBytesINT16(frame, ref from, out menu);
-                        Comms.ByteManipulators.FromBigEndianBytesINT16(frame, ref from, out parameter);
+                        ByteManipulators.FromBigEndianBytesINT16(frame, ref from, out menu);
+                        ByteManipulators.FromBigEndianBytesINT16(frame, ref from, out parameter);
                         id = new ParameterID(slot, menu, parameter);
                     }
                     break;
                 case T_PARAMETER_ADDRESSING_SCHEME.PARAMETER_BLOCK:
                     {
-                        Comms.ByteManipulators.FromBigEndianBytesINT16(frame, ref from, out menu);
-                        Comms.ByteManipulators.FromBigEndianBytesINT16(frame, ref from, out parameter);
+                        ByteManipulators.FromBigEndianBytesINT16(frame, ref from, out menu);
+                        ByteManipulators.FromBigEndianBytesINT16(frame, ref from, out parameter);
                         // The count is checked by the BlockCount setter inside ParameterBlock, so
                         // a value outside 1 to 100 throws here.
-                        Comms.ByteManipulators.FromBigEndianBytesINT16(frame, ref from, out count);
+                        ByteManipulators.FromBigEndianBytesINT16(frame, ref from, out count);
                         id = ParameterBlock(menu, parameter, count);
                     }
                     break;

@@ -45,7 +45,7 @@ namespace FenveZa.CommsServer
     /// </summary>
     /// <param name="Command">The new command</param>
     /// <param name="Response">The message. This <b>MUST</b> be supplied if the command is not <c>T_COMMAND.TIMEOUT</c>, however it is ommited if a timeout has occurred</param>
-    public void SetCommand(T_COMMAND Command, ECMPMessageResponseBase Response)
+    public void SetCommand(T_COMMAND Command, ECMPMessageResponseBase Response = null)
     {
       lock (_syncObject)
       {

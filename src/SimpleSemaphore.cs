@@ -19,7 +19,7 @@ namespace FenveZa.CommsServer
         private readonly Object _syncObject = new Object();
         private int Count = 0;
 
-        public bool Wait(int TimeoutMs)
+        public bool Wait(int TimeoutMs = 0)
         {
             bool BlockCall = true;
 

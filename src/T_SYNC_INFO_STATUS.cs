@@ -6,6 +6,8 @@ namespace FenveZa.CommsServer
     public enum T_SYNC_INFO_STATUS : sbyte
     {
         OK                      =  0,
+        OK_WITH_FAILURES        =  1,
+        DATA_FOLLOWS            =  2,
         ATTRIBUTE_NOT_FOUND     = -1,
         READ_ONLY_ATTRIBUTE     = -2,
         INVALID_DATA_LENGTH     = -3,

@@ -1,0 +1,90 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using FenveZa.CommsServer;
+using Xunit;
+
+namespace FenveZa.CommsServer.Tests
+{
+    public class SmlCommsUserTests
+    {
+        private static SmlCommsUser QueueReadAndWrite()
+        {
+            var sml = new SmlCommsUser();
+            Assert.Equal(T_STATUS.OK, sml.Go());
+            Assert.Equal(T_STATUS.OK, sml.Read(new ECMPReadRequest(1, 21)));
+            Assert.Equal(T_STATUS.OK, sml.NewSection());
+            Assert.Equal(T_STATUS.OK, sml.Write(new ECMPWriteRequest(1, 21, new ParameterValue(1500), 0)));
+            return sml;
+        }
+
+        private static byte[] Be16(int v) => new[] { (byte)(v >> 8), (byte)v };
+
+        private static byte[] Be32(uint v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
+
+        /// <summary>A response file: header, section table, and one reply per section.</summary>
+        private static byte[] ResponseFile(params byte[][] replies)
+        {
+            var sections = replies.Select(reply =>
+                Be16(1).Concat(new byte[] { 0, 0x55 }).Concat(Be16(0)).Concat(Be16(reply.Length)).Concat(reply).ToArray()).ToList();
+            var body = new List<byte>(Be16(sections.Count));
+            uint offset = 0;
+            foreach (var s in sections) { body.AddRange(Be32(offset)); offset += (uint)s.Length; }
+            foreach (var s in sections) body.AddRange(s);
+            while (body.Count % 4 != 0) body.Add(0);
+            byte[] data = body.ToArray();
+            uint crc = CRC32.Calculate(data, data.Length);
+            return new byte[] { 0x53, 0x4D, 0x4C, 0x00 }.Concat(Be32(crc)).Concat(data).ToArray();
+        }
+
+        [Fact]
+        public void WriteSmlLaysOutSectionsAndProcessResponseDecodesReplies()
+        {
+            var sml = QueueReadAndWrite();
+            var stream = new MemoryStream();
+            Assert.Equal(T_STATUS.OK, sml.WriteSml(stream, out uint crc));
+            byte[] file = stream.ToArray();
+
+            Assert.Equal(new byte[] { 0x53, 0x4D, 0x4C, 0x00 }, file.Take(4));
+            Assert.Equal(Be32(crc), file.Skip(4).Take(4));
+            Assert.Equal(crc, sml.DataCrc);
+            Assert.Equal(0, file.Length % 4);
+
+            // Two sections; the first holds the read, the second the write.
+            var read = new byte[] { 0x00, 0x01, 0x00, 0x55, 0x00, 0x00, 0x00, 0x0D,
+                                    0x01, 0x01, 0x02, 0x03, 0xFC, 0x10, 0x00,
+                                    0x00, 0x01, 0x00, 0x01, 0x00, 0x15 };
+            Assert.Equal(Be16(2), file.Skip(8).Take(2));
+            Assert.Equal(Be32(0), file.Skip(10).Take(4));
+            Assert.Equal(Be32((uint)read.Length), file.Skip(14).Take(4));
+            Assert.Equal(read, file.Skip(18).Take(read.Length));
+            byte[] write = file.Skip(18 + read.Length).Take(8 + 7).ToArray();
+            Assert.Equal(new byte[] { 0x00, 0x01, 0x00, 0x55, 0x00, 0x00 }, write.Take(6));
+            Assert.Equal(new byte[] { 0x01, 0x01, 0x03, 0x03, 0xFC, 0x12, 0x00 }, write.Skip(8));
+
+            byte[] response = ResponseFile(
+                new byte[] { 0x01, 0x00, 0x02, 0x03, 0xFC, 0x90, 0x00, 0x01, 0x00, 0x05, 0x00, 0x00, 0x05, 0xDC },
+                new byte[] { 0x01, 0x00, 0x03, 0x03, 0xFC, 0x92, 0x00, 0x01, 0x00 });
+            Assert.Equal(SmlProcessingResult.Ok, sml.ProcessResponse(response, out var responses));
+            Assert.Equal(2, responses.Count);
+            Assert.True(responses.All(r => r.FullyProcessed));
+            var readResponse = Assert.IsType<ECMPReadResponse>(responses[0].Responses.Single());
+            Assert.Equal(1500, readResponse.ParameterValues.Single().Value.INTData);
+            var writeResponse = Assert.IsType<ECMPWriteResponse>(responses[1].Responses.Single());
+            Assert.Equal(T_PARAMETER_ACCESS_STATUS.OK, writeResponse.OverallStatus);
+        }
+
+        [Fact]
+        public void ProcessResponseRejectsBadCrcAndUnknownHeader()
+        {
+            var sml = QueueReadAndWrite();
+            byte[] response = ResponseFile(
+                new byte[] { 0x01, 0x00, 0x02, 0x03, 0xFC, 0x90, 0x00, 0x01, 0x00, 0x05, 0x00, 0x00, 0x05, 0xDC });
+            response[response.Length - 1] ^= 0xFF;
+            Assert.Equal(SmlProcessingResult.FailedCrc, sml.ProcessResponse(response, out _));
+
+            response[0] = (byte)'X';
+            Assert.Equal(SmlProcessingResult.FailedUnrecognisedFormat, sml.ProcessResponse(response, out _));
+        }
+    }
+}
