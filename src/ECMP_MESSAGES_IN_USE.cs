@@ -614,6 +614,7 @@ namespace FenveZa.CommsServer
             int num_items = (int)Frame[From];
             From++;
             Response.Response.OverallStatus = (T_PARAMETER_ACCESS_STATUS)(sbyte)Frame[From];
+            From++;
             // A zero count means no next parameter was returned, and ParameterID keeps its 0,0
             // default.
             if (num_items > 0)

@@ -2,6 +2,7 @@
 // user32's PostMessage is not there under Mono; Windows Forms' own XplatUI.PostMessage delivers
 // the message to the window's WndProc on its pump thread.
 using System;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 
@@ -11,7 +12,9 @@ namespace CTCOMMSSERVERLib
     {
         private static readonly MethodInfo XplatPost =
             typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUI")
-                ?.GetMethod("PostMessage", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+                ?.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+                .FirstOrDefault(m => m.Name == "PostMessage" && m.GetParameters().Length == 4
+                                     && m.GetParameters()[1].ParameterType.IsEnum);
 
         public static void Post(int windowHandle, int message, int wParam)
         {
