@@ -61,18 +61,27 @@ namespace CTCOMMSSERVERLib
                 return enmKnReturnCodes.enm_KN_RETURN_NOT_REGISTERED;
             var frame = new byte[Length];
             Array.Copy(Data, frame, Length);
+            var comms = new CTComms();
+            int retries = comms.get_NumberOfRetries(UserID);
+            int interRetryPeriod = comms.get_InterRetryPeriod(UserID);
             ThreadPool.QueueUserWorkItem(delegate
             {
-                byte[] reply = SimulatedNetwork.Deliver(user.Link, Address, frame);
-                if (reply == null)
+                // The first attempt and each retry wait the timeout for a reply.
+                for (int attempt = 0; attempt <= retries; attempt++)
                 {
+                    if (attempt > 0)
+                        Thread.Sleep(interRetryPeriod);
+                    byte[] reply = SimulatedNetwork.Deliver(user.Link, Address, frame);
+                    if (reply != null)
+                    {
+                        lock (user)
+                            user.Reply = reply;
+                        WindowMessage.Post(user.WindowHandle, user.NotifyMessage, WM_RECEIVED);
+                        return;
+                    }
                     Thread.Sleep(TimeoutMs);
-                    WindowMessage.Post(user.WindowHandle, user.NotifyMessage, WM_TIMEOUT);
-                    return;
                 }
-                lock (user)
-                    user.Reply = reply;
-                WindowMessage.Post(user.WindowHandle, user.NotifyMessage, WM_RECEIVED);
+                WindowMessage.Post(user.WindowHandle, user.NotifyMessage, WM_TIMEOUT);
             });
             return enmKnReturnCodes.enm_KN_RETURN_OK;
         }

@@ -128,8 +128,7 @@ namespace CTCOMMSSERVERLib
         /// <summary>Fits an option module in slot 1..4; the drive shows its id in the slot's option-id parameter.</summary>
         public SimulatedDrive FitOption(int slot, int moduleId, string serialNumber = null, string deviceName = null)
         {
-            if (slot < 1 || slot > 4)
-                throw new ArgumentOutOfRangeException("slot");
+            CheckSlot(slot);
             lock (sync)
             {
                 options[slot] = new SimulatedOptionModule { ModuleId = moduleId, SerialNumber = serialNumber, DeviceName = deviceName };
@@ -141,6 +140,7 @@ namespace CTCOMMSSERVERLib
 
         public SimulatedDrive RemoveOption(int slot)
         {
+            CheckSlot(slot);
             lock (sync)
             {
                 options.Remove(slot);
@@ -196,9 +196,6 @@ namespace CTCOMMSSERVERLib
             }
         }
 
-        /// <summary>Called after a reset is answered OK, for partial files to drop their state (open files, links...).</summary>
-        partial void OnReset(int resetType);
-
         // Identify: [count][attr...] -> [category][0]([productType][derivative] for a drive)[optionId u16][n] n x [attr][value].
         private void Identify(Request request, Reply reply)
         {
@@ -251,10 +248,8 @@ namespace CTCOMMSSERVERLib
             int resetType = request.U8();
             bool known = resetType == 0 || resetType == 1;
             reply.U8(resetType).S8(known ? 0 : -1);
-            if (!known)
-                return;
-            ResetCount++;
-            OnReset(resetType);
+            if (known)
+                ResetCount++;
         }
 
         private void Read(Request request, Reply reply) { ReadValues(request, reply, false); }
@@ -280,15 +275,12 @@ namespace CTCOMMSSERVERLib
                 for (int k = 0; k < id.Count; k++, n++)
                 {
                     SimulatedParameter p = Find(id.Slot, id.Menu, id.Parameter + k);
-                    items.S8(p == null ? FailDoesNotExist : StatusOk);
                     if (p == null)
-                        items.U8(NoValueType);
-                    else
-                        items.U8((int)p.Type).Value(p.Type, p.Value, p.Text);
-                    if (withType && p == null)
-                        items.U8(0).U8(0);
+                        items.S8(FailDoesNotExist).U8(NoValueType).Bytes(withType ? new byte[] { 0, 0 } : new byte[0]);
                     else if (withType)
-                        items.U8(p.DecimalPlaces).U8(p.Units).Bytes(p.Units == CustomUnitsId ? new Reply().Text(p.CustomUnits).ToArray() : new byte[0]);
+                        items.S8(StatusOk).U8((int)p.Type).Value(p.Type, p.Value, p.Text).U8(p.DecimalPlaces).Units(p);
+                    else
+                        items.S8(StatusOk).U8((int)p.Type).Value(p.Type, p.Value, p.Text);
                 }
             }
             if (n > 255 || 8 + items.Count > BufferSizeBytes)
@@ -373,7 +365,7 @@ namespace CTCOMMSSERVERLib
             int scheme = request.U16(), infoType = request.U8(), menu = request.I16(), parameter = request.I16();
             SortedDictionary<int, SimulatedParameter> table = Table(request.Slot);
             SimulatedParameter p = Find(request.Slot, menu, parameter);
-            List<int> keys = infoType == 1 || infoType == 2 ? table.Keys.Where(k => k >> 16 == menu).ToList() : table.Keys.ToList();
+            List<int> keys = table.Keys.Where(k => infoType > 2 || k >> 16 == menu).ToList();     // in the menu, for 1 and 2
             var item = new Reply().U8(infoType);
             sbyte status = StatusOk;
             if (scheme != 1)
@@ -400,7 +392,7 @@ namespace CTCOMMSSERVERLib
                     item.U8((int)p.Type).Value(p.Type, infoType == 4 ? p.Min : p.Max, null);
             }
             else if (infoType == 6)                                                        // units
-                item.U8(p.Units).Bytes(p.Units == CustomUnitsId ? new Reply().Text(p.CustomUnits).ToArray() : new byte[0]);
+                item.Units(p);
             else                                                                           // data type
                 item.U8((int)p.Type);
             if (status == StatusOk)
@@ -409,8 +401,8 @@ namespace CTCOMMSSERVERLib
                 reply.U8(0).S8(status);
         }
 
-        // GetNextObjects: [scheme][id][wanted] -> [scheme][N] N x id (the parameters after the one
-        // given, in menu.parameter order); N == 0: [scheme][0][status].
+        // GetNextObjects: [scheme][id][wanted] -> [scheme][N][status] N x id: the parameters after
+        // the one given, in menu.parameter order.
         private void GetNextObjects(Request request, Reply reply)
         {
             int scheme = request.U8();
@@ -422,9 +414,7 @@ namespace CTCOMMSSERVERLib
             ParameterRef id = request.Id(scheme);
             int wanted = request.Remaining > 0 ? request.U8() : 1;
             List<int> next = Table(id.Slot).Keys.Where(k => k > Key(id.Menu, id.Parameter)).Take(wanted).ToList();
-            reply.U8(scheme).U8(next.Count);
-            if (next.Count == 0)
-                reply.S8(StatusOk);
+            reply.U8(scheme).U8(next.Count).S8(StatusOk);
             foreach (int key in next)
             {
                 if (scheme == SchemeSlotSpecific)
@@ -457,6 +447,12 @@ namespace CTCOMMSSERVERLib
         }
 
         private static int Key(int menu, int parameter) { return (menu << 16) | (parameter & 0xFFFF); }
+
+        private static void CheckSlot(int slot)
+        {
+            if (slot < 1 || slot > 4)
+                throw new ArgumentOutOfRangeException("slot", "Option slots are 1..4");
+        }
 
         /// <summary>The menu whose parameter 1 holds the id of the option module in a slot.</summary>
         private static int OptionMenu(int slot) { return slot == 4 ? 24 : 14 + slot; }
@@ -646,6 +642,13 @@ namespace CTCOMMSSERVERLib
             {
                 text = text ?? "";
                 return U16(text.Length).Bytes(text.Select(c => (byte)c));
+            }
+
+            /// <summary>A parameter's units id, and its text when the id is 255 (custom).</summary>
+            public Reply Units(SimulatedParameter p)
+            {
+                U8(p.Units);
+                return p.Units == CustomUnitsId ? Text(p.CustomUnits) : this;
             }
 
             /// <summary>A value of a data type, without its type byte.</summary>
