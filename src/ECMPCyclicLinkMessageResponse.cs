@@ -253,7 +253,8 @@ namespace FenveZa.CommsServer
                                     break;
 
                                 case T_CYCLIC_LINK_ATTRIBUTE.LINK_STATUS:
-                                    result.Response.LinkStatus = data[from++];
+                                    result.Response.LinkStatus = ByteManipulators.SwapByteOrder(BitConverter.ToInt32(data, from));
+                                    from += sizeof(UInt32);
                                     break;
 
                                 case T_CYCLIC_LINK_ATTRIBUTE.LINK_NAME:

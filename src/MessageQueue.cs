@@ -800,10 +800,10 @@ namespace FenveZa.CommsServer
 						bool bMore;
 
 						ECMPFileListMessageResponse listResponse = (ECMPFileListMessageResponse)(object)Data;
+						response.Status = listResponse.Status;
 						if (listResponse.OK)
 						{
 							response.DirectoryHash = listResponse.Hash;
-							response.Status = listResponse.Status;
 							// If the caller's hash matches, the directory has not changed and no
 							// entries are fetched.
 							if (request.DirectoryHash != null && request.DirectoryHash == listResponse.Hash)

@@ -192,6 +192,20 @@ namespace CTCOMMSSERVERLib
                 case 0x12: return Write;
                 case 0x13: return ObjectInfo;
                 case 0x14: return GetNextObjects;
+                case 0x20: return FileOpen;
+                case 0x21: return FileRead;
+                case 0x22: return FileWrite;
+                case 0x23: return FileClose;
+                case 0x24: return FileInfo;
+                case 0x25: return FileDelete;
+                case 0x28: return FileList;
+                case 0x73: return TunnelFrame;
+                case 0x30: return SyncInfoMessage;
+                case 0x31: return CyclicLinkMessage;
+                case 0x33: return CyclicLinkMessage;
+                case 0x60: return ProgramControlMessage;
+                case 0x61: return ProgramStatusMessage;
+                case 0x7E: return DiagnosticMessage;
                 default: return null;
             }
         }
