@@ -244,7 +244,7 @@ namespace FenveZa.CommsServer
         internal byte[] GetEcmpMessage(CommsAddress address, ECMPMessageRequestBase message)
         {
             byte[] data = message.ToBytes();
-            byte[] header = new byte[GetHeaderLength(address)];
+            byte[] header = new byte[GetHeaderLength(address) - (address.IsIPBased ? 4 : 0)];
 
             int from = 0;
             ECMPHeader(address, (int)message.MessageID(), ref header, ref from);

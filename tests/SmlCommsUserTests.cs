@@ -75,6 +75,18 @@ namespace FenveZa.CommsServer.Tests
         }
 
         [Fact]
+        public void EmbeddedMessageForAnIpAddressHasNoEthernetTag()
+        {
+            var sml = new SmlCommsUser { CommsAddress = CommsAddress.CreateIPAddressWithOption("127.0.0.1", 2) };
+            sml.Go();
+            sml.Read(new ECMPReadRequest(1, 21));
+            var stream = new MemoryStream();
+            sml.WriteSml(stream, out _);
+            Assert.Equal(new byte[] { 0x00, 0x0E, 0x02, 0x02, 0x01, 0x02, 0x03, 0xFC, 0x10, 0x00, 0x00, 0x01, 0x00, 0x01, 0x00, 0x15 },
+                         stream.ToArray().Skip(20));
+        }
+
+        [Fact]
         public void ProcessResponseRejectsBadCrcAndUnknownHeader()
         {
             var sml = QueueReadAndWrite();
