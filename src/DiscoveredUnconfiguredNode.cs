@@ -100,7 +100,7 @@ namespace FenveZa.CommsServer
         {
             // Only DhcpEnabled, the primary address, netmask and gateway from the current Address
             // are pushed, together with the ids captured at discovery.
-            return _rawNode.SetConfiguration(_address.DhcpEnabled, _address.PrimaryAddressAsString, _address.Netmask, _address.Gateway, _ethernetGroupId, _ethernetNodeId, username, password);
+            return _rawNode.SetConfiguration(_address.DhcpEnabled, _address.PrimaryAddressAsString.Trim('(', ')'), _address.Netmask, _address.Gateway, _ethernetGroupId, _ethernetNodeId, username, password);
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace CTCOMMSSERVERLib
         }
     }
 
-    public static class SimulatedNetwork
+    public static partial class SimulatedNetwork
     {
         private static readonly Dictionary<string, SimulatedDrive> Drives = new Dictionary<string, SimulatedDrive>();
 
