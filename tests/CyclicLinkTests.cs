@@ -101,7 +101,7 @@ namespace FenveZa.CommsServer.Tests
         {
             Assert.Equal(T_CYCLIC_LINK_STATUS.OK, Send(legacy, new ECMPCyclicLinkCreateRequest(3, Rx)
             {
-                TransportAddress = IPAddress.Parse("10.0.0.9"),
+                TransportAddress = IPAddress.Parse("127.0.0.9"),
                 MappingItems = new[] { new ECMPCyclicLinkMappingItem(0, new ParameterAddress(1, 21)) },
             }).Status);
 
