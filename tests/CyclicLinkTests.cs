@@ -40,7 +40,7 @@ namespace FenveZa.CommsServer.Tests
 
         private static ECMPCyclicLinkCreateRequest TxLink(int number) => new ECMPCyclicLinkCreateRequest(number, Tx)
         {
-            TransportAddress = IPAddress.Parse("239.1.2.3"),
+            TransportAddress = IPAddress.Parse("127.0.0.8"),
             SamplePeriod = Time64.FromMicroseconds(1500),
             MotionEngineCycleDelay = new Time64(0, 250000),
         };
@@ -70,7 +70,7 @@ namespace FenveZa.CommsServer.Tests
             var get = Send(legacy, new ECMPCyclicLinkGetRequest(number, Tx));
             Assert.Equal(T_CYCLIC_LINK_STATE.EDIT, get.State);
             Assert.Equal(Tx, get.LinkDirection);
-            Assert.Equal(IPAddress.Parse("239.1.2.3"), get.TransportAddress);
+            Assert.Equal(IPAddress.Parse("127.0.0.8"), get.TransportAddress);
             Assert.Equal(0x01020304u, get.MotionEngineCycleOffset);
             Assert.Equal(3, get.NumMappings);
             Assert.Equal(1500000u, get.SamplePeriod.Value.NanoSeconds);
