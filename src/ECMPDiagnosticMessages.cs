@@ -66,17 +66,11 @@ namespace FenveZa.CommsServer
 
         /// <summary>
         /// Layout: mode byte, count byte, then for each attribute its id, a length byte and that
-        /// many data bytes. Parsing stops at an attribute that runs past the end of the frame. A
-        /// decoded attribute with the wrong length keeps only its raw bytes.
+        /// many data bytes. A decoded attribute with the wrong length keeps only its raw bytes.
         /// </summary>
         internal static ECMPDiagnosticResponse CreateFrom(byte[] Frame, ref int From)
         {
             ECMPDiagnosticResponse TheResponse = new ECMPDiagnosticResponse(null);
-
-            if (From + 2 > Frame.Length)
-            {
-                return TheResponse;
-            }
 
             TheResponse.Mode = (T_DIAGNOSTIC_MODE)Frame[From];
             From++;
@@ -85,11 +79,6 @@ namespace FenveZa.CommsServer
 
             for (int i = 0; i < NumberOfAttributes; i++)
             {
-                if (From + 2 > Frame.Length || From + 2 + Frame[From + 1] > Frame.Length)
-                {
-                    break;
-                }
-
                 T_DIAGNOSTIC_ATTRIBUTE Attribute = (T_DIAGNOSTIC_ATTRIBUTE)Frame[From];
                 From++;
                 int DataLength = Frame[From];

@@ -30,16 +30,10 @@ namespace FenveZa.CommsServer
         }
 
         /// <summary>
-        /// Reply body is the refused request's message id, then a signed error code; returns null
-        /// when the frame ends before two bytes.
+        /// Reply body is the refused request's message id, then a signed error code.
         /// </summary>
         public static ECMPErrorMessageResponse CreateFrom(byte[] Frame, int From)
         {
-            if (From + 2 > Frame.Length)
-            {
-                return null;
-            }
-
             ECMPErrorMessageResponse TheResponse = new ECMPErrorMessageResponse();
 
             TheResponse.Response.RequestMessageID = (ECMPMessageRequestBase.T_MESSAGE_ID)Frame[From];

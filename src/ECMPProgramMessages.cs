@@ -96,15 +96,10 @@ namespace FenveZa.CommsServer
 
         /// <summary>
         /// Reply body is the four-byte runtime status: error id (16 bits), task error id, program
-        /// status. Returns null when the frame ends before four bytes.
+        /// status.
         /// </summary>
         public static ECMPProgramStatusMessageResponse CreateFrom(byte[] Frame, int From)
         {
-            if (From + 4 > Frame.Length)
-            {
-                return null;
-            }
-
             byte[] RawStatus = new byte[4];
             Array.Copy(Frame, From, RawStatus, 0, 4);
 
@@ -148,16 +143,10 @@ namespace FenveZa.CommsServer
         }
 
         /// <summary>
-        /// Reply body is the control byte echoed, then a signed status byte; returns null when the
-        /// frame ends before two bytes.
+        /// Reply body is the control byte echoed, then a signed status byte.
         /// </summary>
         public static ECMPProgramControlMessageResponse CreateFrom(byte[] Frame, int From)
         {
-            if (From + 2 > Frame.Length)
-            {
-                return null;
-            }
-
             ECMPProgramControlMessageResponse TheResponse = new ECMPProgramControlMessageResponse();
 
             TheResponse.Response.Control = (ProgramControl)Frame[From];

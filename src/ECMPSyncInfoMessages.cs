@@ -105,15 +105,9 @@ namespace FenveZa.CommsServer
         /// The reply layout depends on whether the request was a get or a set, which is not known
         /// here, so everything from From to the end of the frame becomes ResponseData. It is
         /// parsed when HandleResponse assigns the request, and the counts in it stop the parse.
-        /// Returns null when the frame ends before the status and count bytes.
         /// </summary>
         public static ECMPSyncInfoMessageResponse CreateFrom(byte[] Frame, int From)
         {
-            if (From + 2 > Frame.Length)
-            {
-                return null;
-            }
-
             ECMPSyncInfoMessageResponse TheResponse = new ECMPSyncInfoMessageResponse();
 
             byte[] ResponseData = new byte[Frame.Length - From];

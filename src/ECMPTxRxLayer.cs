@@ -177,8 +177,8 @@ namespace FenveZa.CommsServer
         /// </summary>
         internal static int GetHeaderLength(CommsAddress address)
         {
-            // GetEcmpMessage sizes the header buffer from this, so the length must match the bytes
-            // ECMPHeader writes.
+            // GetEcmpMessage sizes the header buffer from this less the 4-byte IP tag, which
+            // ECMPHeader doesn't write.
             int len = 6;
 
             if (address.IsIPBased)

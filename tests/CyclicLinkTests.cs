@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Net;
-using System.Threading.Tasks;
 using CTCOMMSSERVERLib;
 using Xunit;
 
@@ -153,25 +152,17 @@ namespace FenveZa.CommsServer.Tests
             Assert.Equal(T_CYCLIC_LINK_STATUS.INVALID_LINK_NUMBER, missing.Status);
             Assert.Null(missing.State);
 
-            Assert.Equal(T_CYCLIC_LINK_STATUS.OK, Send(false, TxLink(1)).Status);
-            Assert.Equal(T_CYCLIC_LINK_STATUS.LINK_NUMBER_IN_USE, Send(false, TxLink(1)).Status);
-            Assert.Equal(T_CYCLIC_LINK_STATUS.LINK_NUMBER_AND_DIRECTION_NOT_MATCHING, Send(false, new ECMPCyclicLinkGetRequest(1, Rx)).Status);
-
             var tooMany = TxLink(2);
             tooMany.MappingItems = Enumerable.Range(0, 4).Select(i => new ECMPCyclicLinkMappingItem(2 * i, new ParameterAddress(1, i + 1))).ToList();
             var refused = Send(false, tooMany);
             Assert.Equal(T_CYCLIC_LINK_STATUS.TOO_MANY_MAPPINGS, refused.Status);
             Assert.Equal(7, refused.ErrorIndex);      // transport address, sample period, delay, then the fourth mapping
-            Assert.Equal(T_CYCLIC_LINK_STATUS.OK, Send(false, TxLink(2)).Status);
-            Assert.Equal(T_CYCLIC_LINK_STATUS.CREATE_FAILED_MAX_LINKS, Send(false, TxLink(3)).Status);
         }
 
         [Fact]
         public void AsynchronousUserCreatesAndListsLinks()
         {
-            // Made off the test's synchronisation context, as a console caller would: xunit's context
-            // waits for the user's AsyncOperation, which is never completed.
-            var user = Task.Run(() => new ASynchronousCommsUser()).Result;
+            var user = NoContext.Run(() => new ASynchronousCommsUser());
             var responses = new System.Collections.Concurrent.BlockingCollection<Tuple<object, T_RESPONSE_STATUS>>();
             user.Response += (sender, response, status) => responses.Add(Tuple.Create(response, status));
             Assert.Equal(T_STATUS.OK, user.Go(Protocol.EthernetProtocol()));

@@ -61,21 +61,9 @@ namespace FenveZa.CommsServer.Tests
             }
         }
 
-        /// <summary>
-        /// Runs as a program without a synchronization context: the loop user and the loop's own
-        /// comms user start async operations they never complete, and xunit's context would wait for them.
-        /// </summary>
-        private static T NoContext<T>(Func<T> run)
-        {
-            SynchronizationContext previous = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(null);
-            try { return run(); }
-            finally { SynchronizationContext.SetSynchronizationContext(previous); }
-        }
+        private static DataLoopUser NewUser() => NoContext.Run(() => new DataLoopUser());
 
-        private static DataLoopUser NewUser() => NoContext(() => new DataLoopUser());
-
-        private static void Go(DataLoopUser user) => Assert.Equal(T_STATUS.OK, NoContext(() => user.Go(Protocol.EthernetProtocol())));
+        private static void Go(DataLoopUser user) => Assert.Equal(T_STATUS.OK, NoContext.Run(() => user.Go(Protocol.EthernetProtocol())));
 
         private static Reports Watch(DataLoopUser user, Reports reports = null)
         {

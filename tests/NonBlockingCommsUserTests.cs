@@ -26,9 +26,8 @@ namespace FenveZa.CommsServer.Tests
         [Fact]
         public void AsynchronousUserRaisesResponses()
         {
-            // Made off the test's synchronization context, whose operations xunit waits for: the
-            // user's AsyncOperation is never completed, and its events come on pool threads.
-            var user = System.Threading.Tasks.Task.Run(() => new ASynchronousCommsUser()).Result;
+            // Its events come on pool threads, as for a console caller.
+            var user = NoContext.Run(() => new ASynchronousCommsUser());
             var responses = new BlockingQueueOfResponses();
             user.Response += (sender, response, status) => responses.Add(response, status);
             Assert.Equal(T_STATUS.OK, user.Go(Protocol.EthernetProtocol()));

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using FenveZa.CommsServer;
+using Microsoft.Win32;
 using Xunit;
 
 namespace FenveZa.CommsServer.Tests
@@ -97,6 +98,28 @@ namespace FenveZa.CommsServer.Tests
 
             response[0] = (byte)'X';
             Assert.Equal(SmlProcessingResult.FailedUnrecognisedFormat, sml.ProcessResponse(response, out _));
+        }
+
+        [Fact]
+        public void ProcessResponseDecodesABadCrcWhenTheRegistryOptionIgnoresIt()
+        {
+            var sml = QueueReadAndWrite();
+            byte[] response = ResponseFile(
+                new byte[] { 0x01, 0x00, 0x02, 0x03, 0xFC, 0x90, 0x00, 0x01, 0x00, 0x05, 0x00, 0x00, 0x05, 0xDC },
+                new byte[] { 0x01, 0x00, 0x03, 0x03, 0xFC, 0x92, 0x00, 0x01, 0x00 });
+            response[4] ^= 0xFF;
+            Registry.SetValue(@"HKEY_CURRENT_USER\Software\FenveZa\Comms", "SmlIgnoreCrcMismatch", 1);
+            try
+            {
+                Assert.Equal(SmlProcessingResult.Ok, sml.ProcessResponse(response, out var responses));
+                var readResponse = Assert.IsType<ECMPReadResponse>(responses[0].Responses.Single());
+                Assert.Equal(1500, readResponse.ParameterValues.Single().Value.INTData);
+            }
+            finally
+            {
+                using (RegistryKey options = Registry.CurrentUser.OpenSubKey(@"Software\FenveZa\Comms", true))
+                    options.DeleteValue("SmlIgnoreCrcMismatch");
+            }
         }
     }
 }

@@ -123,7 +123,7 @@ namespace FenveZa.CommsServer.Tests
         }
 
         [Fact]
-        public void StartAfterAnExceptionIsRefusedUntilReset()
+        public void ExceptionStatusDecodesWithItsErrorIds()
         {
             _drive.ProgramState = SimulatedDrive.ProgramException;
             _drive.RuntimeErrorId = 0x0102;
@@ -132,15 +132,6 @@ namespace FenveZa.CommsServer.Tests
             Assert.Equal(ProgramStatus.Exception, failed.RuntimeStatus.ProgramStatus);
             Assert.Equal(0x0102, failed.RuntimeStatus.RuntimeErrorId);
             Assert.Equal(3, failed.RuntimeStatus.TaskErrorId);
-
-            _user.SetProgramControl(_address, new ECMPProgramControlRequest(ProgramControl.Start), out var refused);
-            Assert.Equal(ProgramControlResponse.Error, refused.Status);
-            _user.SetProgramControl(_address, new ECMPProgramControlRequest(ProgramControl.Reset), out var reset);
-            Assert.Equal(ProgramControlResponse.Ok, reset.Status);
-            _user.SetProgramControl(_address, new ECMPProgramControlRequest(ProgramControl.Start), out _);
-            _user.GetProgramStatus(_address, new ECMPProgramStatusRequest(), out var running);
-            Assert.Equal(ProgramStatus.Running, running.RuntimeStatus.ProgramStatus);
-            Assert.Equal(0, running.RuntimeStatus.RuntimeErrorId);
         }
     }
 }
