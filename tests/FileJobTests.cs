@@ -43,21 +43,13 @@ namespace FenveZa.CommsServer.Tests
         /// <summary>An asynchronous user whose events are raised as they happen, on the queue's thread.</summary>
         private sealed class AsyncCaller : IDisposable
         {
-            private sealed class InlineContext : SynchronizationContext
-            {
-                public override void Post(SendOrPostCallback d, object state) => d(state);
-            }
-
             public readonly ASynchronousCommsUser User;
             public readonly List<FileTransferProgressChangedEventArgs> Progress = new List<FileTransferProgressChangedEventArgs>();
             private readonly BlockingCollection<Tuple<object, T_RESPONSE_STATUS>> responses = new BlockingCollection<Tuple<object, T_RESPONSE_STATUS>>();
 
             public AsyncCaller()
             {
-                SynchronizationContext previous = SynchronizationContext.Current;
-                SynchronizationContext.SetSynchronizationContext(new InlineContext());
-                try { User = new ASynchronousCommsUser(); }
-                finally { SynchronizationContext.SetSynchronizationContext(previous); }
+                User = InlineContext.Run(() => new ASynchronousCommsUser());
                 User.Response += (user, response, status) => responses.Add(Tuple.Create(response, status));
                 User.FileTransferProgressChanged += (sender, e) => Progress.Add(e);
                 Assert.Equal(T_STATUS.OK, User.Go(Protocol.EthernetProtocol()));

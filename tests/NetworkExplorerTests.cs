@@ -15,24 +15,6 @@ namespace FenveZa.CommsServer.Tests
 {
     public class NetworkExplorerTests
     {
-        /// <summary>
-        /// Raises the explorer's events as they happen, on its worker. The explorer starts an
-        /// asynchronous operation on its creator's context and never completes it, which the test
-        /// runner's context would wait for after the test.
-        /// </summary>
-        private sealed class InlineContext : SynchronizationContext
-        {
-            public override void Post(SendOrPostCallback d, object state) => d(state);
-
-            public static T Run<T>(Func<T> action)
-            {
-                SynchronizationContext previous = Current;
-                SetSynchronizationContext(new InlineContext());
-                try { return action(); }
-                finally { SetSynchronizationContext(previous); }
-            }
-        }
-
         /// <summary>An explorer run to its end, with the events it raised.</summary>
         private sealed class Sweep
         {

@@ -114,14 +114,10 @@ namespace FenveZa.CommsServer.Tests
             SimulatedNetwork.AddUnconfiguredNode(node);
             try
             {
-                // Without the runner's context, which would wait for the explorer's never-completed operation.
-                SynchronizationContext previous = SynchronizationContext.Current;
-                SynchronizationContext.SetSynchronizationContext(null);
-                var explorer = new NetworkExplorer();
+                var explorer = NoContext.Run(() => new NetworkExplorer());
                 var complete = new ManualResetEventSlim();
                 explorer.NodeDiscoveryComplete += s => complete.Set();
-                try { explorer.Go(new NetworkExplorerArguments(new NetworkExplorerEthernetArguments())); }
-                finally { SynchronizationContext.SetSynchronizationContext(previous); }
+                NoContext.Run(() => { explorer.Go(new NetworkExplorerArguments(new NetworkExplorerEthernetArguments())); return 0; });
                 Assert.True(complete.Wait(TimeSpan.FromSeconds(30)));
                 DiscoveredUnconfiguredNode found = explorer.DiscoveredUnconfiguredNodes.Single(n => n.Name == "New");
 

@@ -38,6 +38,11 @@ namespace FenveZa.CommsServer.Tests
             return new byte[] { 0x53, 0x4D, 0x4C, 0x00 }.Concat(Be32(crc)).Concat(data).ToArray();
         }
 
+        /// <summary>The replies to QueueReadAndWrite's sections: the read gives 1500, the write succeeds.</summary>
+        private static byte[] ReadAndWriteReplies() => ResponseFile(
+            new byte[] { 0x01, 0x00, 0x02, 0x03, 0xFC, 0x90, 0x00, 0x01, 0x00, 0x05, 0x00, 0x00, 0x05, 0xDC },
+            new byte[] { 0x01, 0x00, 0x03, 0x03, 0xFC, 0x92, 0x00, 0x01, 0x00 });
+
         [Fact]
         public void WriteSmlLaysOutSectionsAndProcessResponseDecodesReplies()
         {
@@ -63,9 +68,7 @@ namespace FenveZa.CommsServer.Tests
             Assert.Equal(new byte[] { 0x00, 0x01, 0x00, 0x55, 0x00, 0x00 }, write.Take(6));
             Assert.Equal(new byte[] { 0x01, 0x01, 0x03, 0x03, 0xFC, 0x12, 0x00 }, write.Skip(8));
 
-            byte[] response = ResponseFile(
-                new byte[] { 0x01, 0x00, 0x02, 0x03, 0xFC, 0x90, 0x00, 0x01, 0x00, 0x05, 0x00, 0x00, 0x05, 0xDC },
-                new byte[] { 0x01, 0x00, 0x03, 0x03, 0xFC, 0x92, 0x00, 0x01, 0x00 });
+            byte[] response = ReadAndWriteReplies();
             Assert.Equal(SmlProcessingResult.Ok, sml.ProcessResponse(response, out var responses));
             Assert.Equal(2, responses.Count);
             Assert.True(responses.All(r => r.FullyProcessed));
@@ -104,9 +107,7 @@ namespace FenveZa.CommsServer.Tests
         public void ProcessResponseDecodesABadCrcWhenTheRegistryOptionIgnoresIt()
         {
             var sml = QueueReadAndWrite();
-            byte[] response = ResponseFile(
-                new byte[] { 0x01, 0x00, 0x02, 0x03, 0xFC, 0x90, 0x00, 0x01, 0x00, 0x05, 0x00, 0x00, 0x05, 0xDC },
-                new byte[] { 0x01, 0x00, 0x03, 0x03, 0xFC, 0x92, 0x00, 0x01, 0x00 });
+            byte[] response = ReadAndWriteReplies();
             response[4] ^= 0xFF;
             Registry.SetValue(@"HKEY_CURRENT_USER\Software\FenveZa\Comms", "SmlIgnoreCrcMismatch", 1);
             try
