@@ -24,8 +24,7 @@ namespace FenveZa.CommsServer
     	private const string IpAddressPattern = @"^\(?((\d{1,3})\.(\d{1,3})\.(\d{1,3})\.(\d{1,3}))(:(\d+))?\)?(\.(\d+))?$";
     	/// <summary>
     	/// Group 1 is the node and group 3 the optional slot, so "5.3" gives node 5 and slot 3. Up
-    	/// to three digits are accepted here, and the 1..247 range is checked later by the int
-    	/// constructor.
+    	/// to three digits are accepted here, and TryParse then checks the node's 1..247 range.
     	/// </summary>
     	private const string RtuAddressPattern = @"^(\d{1,3})(\.(\d{1,3}))?$";
     	public const int MinRtuAddress = 1;
@@ -407,10 +406,21 @@ namespace FenveZa.CommsServer
             {
                 return -1;
             }
+            if (!IsIPBased && other.IsIPBased)
+            {
+                return 1;
+            }
             uint first, second;
             // primary numerical or lexical comparison
             if (IsIPBased)
             {
+                // A host name has no IpAddress: names sort after dotted addresses, by name.
+                if (IpAddress == null || other.IpAddress == null)
+                {
+                    int byName = (IpAddress == null).CompareTo(other.IpAddress == null);
+                    if (byName == 0) byName = Math.Sign(string.CompareOrdinal(_primary, other._primary));
+                    return byName != 0 ? byName : OptionAddressAsInteger.CompareTo(other.OptionAddressAsInteger);
+                }
                 var firstBytes = IpAddress.GetAddressBytes();
                 var secondBytes = other.IpAddress.GetAddressBytes();
                 Array.Reverse(firstBytes);
@@ -433,7 +443,8 @@ namespace FenveZa.CommsServer
             {
                 return 1;
             }
-            return 0;
+            // The same primary orders by slot, so only equal addresses compare as 0.
+            return OptionAddressAsInteger.CompareTo(other.OptionAddressAsInteger);
         }
 
         /// <summary>
@@ -527,6 +538,10 @@ namespace FenveZa.CommsServer
             {
                 //  we have an rtu address
                 int rtuNode = int.Parse(match.Groups[1].Value);
+                if (rtuNode < MinRtuAddress || rtuNode > MaxRtuAddress)
+                {
+                    return false;
+                }
                 int res;
                 // "5.3" gives slot 3, while "5" goes through CreateRTUAddress and comes back as
                 // "5.0".

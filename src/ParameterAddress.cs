@@ -286,10 +286,11 @@
                         break;
 
                     case T_PARAMETER_ADDRESSING_SCHEME.VARIABLE:
-                        // The name is written as raw ASCII with no length or terminator, a
-                        // different layout from what the decoder reads; non-ASCII characters
-                        // become '?'.
-                        packetBytes.AddRange(Encoding.ASCII.GetBytes(VariableName));
+                        // A 16-bit big-endian length and then the name as ASCII, the layout the
+                        // decoder reads; non-ASCII characters become '?' and a null name is empty.
+                        var name = Encoding.ASCII.GetBytes(VariableName ?? string.Empty);
+                        packetBytes.AddRange(BitConverter.GetBytes(ByteManipulators.SwapByteOrder((ushort) name.Length)));
+                        packetBytes.AddRange(name);
                         break;
 
                     case T_PARAMETER_ADDRESSING_SCHEME.NULL:

@@ -129,8 +129,7 @@ namespace FenveZa.CommsServer
                 case T_PARAMETER_ADDRESSING_SCHEME.PARAMETER_BLOCK:
                     ByteManipulators.ToBigEndianBytesINT16(frame, ref from, Menu);
                     ByteManipulators.ToBigEndianBytesINT16(frame, ref from, Parameter);
-                    // The block count is sent as one byte here, but FromBytes reads it back as a
-                    // 16-bit value.
+                    // The block count is sent as one byte, as FromBytes reads it back.
                     frame[from++] = Convert.ToByte(BlockCount);
                     break;
                 case T_PARAMETER_ADDRESSING_SCHEME.NULL:
@@ -181,9 +180,9 @@ namespace FenveZa.CommsServer
                     {
                         ByteManipulators.FromBigEndianBytesINT16(frame, ref from, out menu);
                         ByteManipulators.FromBigEndianBytesINT16(frame, ref from, out parameter);
-                        // The count is checked by the BlockCount setter inside ParameterBlock, so
-                        // a value outside 1 to 100 throws here.
-                        ByteManipulators.FromBigEndianBytesINT16(frame, ref from, out count);
+                        // The one-byte count is checked by the BlockCount setter inside
+                        // ParameterBlock, so a value outside 1 to 100 throws here.
+                        count = frame[from++];
                         id = ParameterBlock(menu, parameter, count);
                     }
                     break;
@@ -225,10 +224,9 @@ namespace FenveZa.CommsServer
         {
             unchecked
             {
-                // The hash mixes Slot, Menu and Parameter using 397 as a multiplier in unchecked
-                // arithmetic, so overflow wraps rather than throws.
-                int result = Slot;
-                result = (result*397) ^ Menu;
+                // The hash mixes Menu and Parameter, the fields Equals compares, using 397 as a
+                // multiplier in unchecked arithmetic, so overflow wraps rather than throws.
+                int result = Menu;
                 result = (result*397) ^ Parameter;
                 return result;
             }

@@ -93,9 +93,11 @@ namespace FenveZa.CommsServer
                     return this.SINGLEData.Equals(p.SINGLEData);
                 case (T_PARAMETER_ACCESS_DATA.DOUBLE_TYPE):
                     return this.DOUBLEData.Equals(p.DOUBLEData);
+                case (T_PARAMETER_ACCESS_DATA.STRING_ID_TYPE):
+                    return this.STRING_IDData.Equals(p.STRING_IDData);
+                case (T_PARAMETER_ACCESS_DATA.STRING_TYPE):
+                    return string.Equals(this.STRINGData, p.STRINGData);
                 default:
-                    // For string types ToString returns String.Empty, so any two values with the
-                    // same string DataType compare equal.
                     return this.ToString().Equals(p.ToString());
             }
         }

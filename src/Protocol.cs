@@ -121,9 +121,12 @@ namespace FenveZa.CommsServer
     }
     public override int GetHashCode()
     {
-      // The hash includes BaudRate and ComPort even for Ethernet, while Equals ignores them there,
-      // so two equal Ethernet protocols can hash differently.
+      // Ethernet hashes on its kind alone, as Equals ignores BaudRate and ComPort there.
       int hash = Value.GetHashCode();
+      if (Value == T_PROTOCOL.ETHERNET)
+      {
+        return hash;
+      }
       hash = (hash * 397) ^ BaudRate.GetHashCode();
       hash = (hash * 397) ^ ComPort;
 

@@ -56,7 +56,7 @@ namespace FenveZa.CommsServer.Tests
             create.LinkTag = 0xCAFE0001;
             create.MappingItems = new[]
             {
-                new ECMPCyclicLinkMappingItem(0, new ParameterAddress(1, 21), "speed"),
+                new ECMPCyclicLinkMappingItem(0, new ParameterAddress("Speed.Ref"), "speed"),
                 new ECMPCyclicLinkMappingItem(4, new ParameterAddress(2, 3, 5)),
                 new ECMPCyclicLinkMappingItem(8, ParameterAddress.ParameterBlock(4, 1, 3), "block"),
             };
@@ -91,6 +91,8 @@ namespace FenveZa.CommsServer.Tests
             Assert.Equal(new int?[] { 2, 3, 5 }, new[] { items[0].ParameterAddress.Slot, items[0].ParameterAddress.Menu, items[0].ParameterAddress.Parameter });
             Assert.Equal(T_PARAMETER_ADDRESSING_SCHEME.PARAMETER_BLOCK, items[1].ParameterAddress.AddressingScheme);
             Assert.Equal(3, items[1].ParameterAddress.BlockCount);
+            var first = Send(legacy, new ECMPCyclicLinkGetMappingsRequest(number, Tx) { MaxMappings = 1 }).MappingItems.Single();
+            Assert.Equal("Speed.Ref", first.ParameterAddress.VariableName);
         }
 
         [Theory]

@@ -17,6 +17,7 @@ namespace FenveZa.CommsServer.Tests
             public CommsAddress Address;
             public bool Ok;
             public int Menu, Parameter, Value, DecimalPlaces;
+            public string Text;
             public object Tag;
             public T_PARAMETER_ACCESS_STATUS Status;
             public DateTime TimeStamp;
@@ -33,7 +34,7 @@ namespace FenveZa.CommsServer.Tests
                 lock (list)
                 {
                     list.Add(new Report { Event = name, Address = address, Ok = ok, Menu = p.ParameterID.Menu, Parameter = p.ParameterID.Parameter,
-                                          Value = p.Value.INTData, DecimalPlaces = p.DecimalPlaces, Tag = tag, Status = status, TimeStamp = timeStamp });
+                                          Value = p.Value.INTData, Text = p.Value.STRINGData, DecimalPlaces = p.DecimalPlaces, Tag = tag, Status = status, TimeStamp = timeStamp });
                     Monitor.PulseAll(list);
                 }
             }
@@ -83,7 +84,7 @@ namespace FenveZa.CommsServer.Tests
         public void ReportsWatchedValuesOfTwoDrivesAsTheyHoldThem()
         {
             var first = new SimulatedDrive().SetParameter(1, 21, 1234, decimalPlaces: 2, units: 5);
-            var second = new SimulatedDrive().SetParameter(20, 3, -7);
+            var second = new SimulatedDrive().SetParameter(20, 3, -7).SetParameter(20, 4, "alpha");
             try
             {
                 CommsAddress a = Put("127.0.0.60", first), b = Put("127.0.0.61", second);
@@ -93,6 +94,7 @@ namespace FenveZa.CommsServer.Tests
                     Assert.True(user.AddParameter(a, new ParameterID(1, 21), "speed"));
                     Assert.True(user.AddParameter(b, new ParameterID(20, 99), "missing"));
                     Assert.True(user.AddParameter(b, new ParameterID(20, 3)));
+                    Assert.True(user.AddParameter(b, new ParameterID(20, 4)));
 
                     Report speed = reports.WaitFor(r => r.Menu == 1);
                     Assert.NotNull(speed);
@@ -118,7 +120,10 @@ namespace FenveZa.CommsServer.Tests
                     // A value changed at the drive is reported; unchanged values are not reported again.
                     first.SetParameter(1, 21, 1500, decimalPlaces: 2);
                     Assert.NotNull(reports.WaitFor(r => r.Value == 1500));
-                    Assert.Null(reports.WaitFor(r => reports.Count(q => q.Menu == 20) > 2 || reports.Count(q => q.Value == 1500) > 1, 300));
+                    Assert.Equal("alpha", reports.WaitFor(r => r.Parameter == 4)?.Text);
+                    second.SetParameter(20, 4, "beta");
+                    Assert.NotNull(reports.WaitFor(r => r.Text == "beta"));
+                    Assert.Null(reports.WaitFor(r => reports.Count(q => q.Menu == 20) > 4 || reports.Count(q => q.Value == 1500) > 1, 300));
                 }
             }
             finally

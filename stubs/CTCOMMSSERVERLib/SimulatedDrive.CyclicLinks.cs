@@ -283,7 +283,10 @@ namespace CTCOMMSSERVERLib
                 case 7: size = 6; break;                                // block: menu, parameter, count i16
                 case 4: size = 1; break;                                // null: count
                 case 8: size = 0; break;                                // block element
-                default: throw new LinkRefusal(LinkInvalidArguments, index);   // a variable name carries no length
+                case 3:                                                 // variable: name length u16, name
+                    int length = request.U16();
+                    return new byte[] { 3, (byte)(length >> 8), (byte)length }.Concat(request.Bytes(length)).ToArray();
+                default: throw new LinkRefusal(LinkInvalidArguments, index);
             }
             return new byte[] { (byte)scheme }.Concat(request.Bytes(size)).ToArray();
         }

@@ -14,11 +14,10 @@ namespace FenveZa.Comms
         /// </summary>
         public bool SlotSpecific
         {
-            // A Slot of -1 is the marker set by the two-argument constructor. This property
-            // returns true only for that marker, despite the name.
+            // A Slot of -1 is the no-slot marker set by the two-argument constructor.
             get
             {
-                return (Slot == -1);
+                return (Slot != -1);
             }
         }
         /// <summary>
