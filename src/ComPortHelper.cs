@@ -122,8 +122,9 @@ namespace FenveZa.CommsServer
                     string.Format("Device information is unavailable for device {0}", guid[0])));
             }
 
-            // 28 is the size of the native structure on 32-bit Windows: 4 + 16 + 4 + 4 bytes.
-            deviceInfoData.cbSize = 28;
+            // The size of the native structure: 4 + 16 + 4 + 4 bytes on 32-bit Windows, and 32 on
+            // 64-bit, where the pointer-sized Reserved field is 8 bytes and aligned to 8.
+            deviceInfoData.cbSize = IntPtr.Size == 8 ? 32 : 28;
             deviceInfoData.DevInst = 0;
             deviceInfoData.ClassGuid = System.Guid.Empty;
             deviceInfoData.Reserved = 0;

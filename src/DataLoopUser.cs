@@ -156,7 +156,9 @@ namespace FenveZa.CommsServer
         internal void InternalLoopParameterUpdated(CommsAddress Address, bool ParameterOK, ParameterIDAndValueAndDPs Parameter,
             object Tag, DateTime timestamp, T_PARAMETER_ACCESS_STATUS status)
         {
-            mOperation.Post(OnParameterUpdated, new object[] { Address, ParameterOK, Parameter, Tag, timestamp, status });
+            // A copy, so a later poll that updates the loop's entry cannot change this report.
+            mOperation.Post(OnParameterUpdated, new object[] { Address, ParameterOK,
+                new ParameterIDAndValueAndDPs(Parameter.ParameterID, Parameter.Value, Parameter.DecimalPlaces), Tag, timestamp, status });
         }
 
         private void OnParameterUpdated(object state)

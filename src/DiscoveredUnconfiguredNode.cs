@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 
 namespace FenveZa.CommsServer
 {
@@ -11,12 +12,14 @@ namespace FenveZa.CommsServer
         private int _ethernetGroupId = 0;
         private int _ethernetNodeId = 0;
         private CommsAddress _address;
+        private CommsAddress _interfaceAddress;
 
         /// <summary>
         /// Initialises a new instance of the <see cref="DiscoveredUnconfiguredNode"/> class.
         /// </summary>
         /// <param name="node">The raw node.</param>
-        public DiscoveredUnconfiguredNode(CTCOMMSSERVERLib.IUnconfiguredNode node)
+        /// <param name="interfaceAddress">The address of the scanner interface that found the node, if known.</param>
+        public DiscoveredUnconfiguredNode(CTCOMMSSERVERLib.IUnconfiguredNode node, IPAddress interfaceAddress = null)
         {
             _rawNode = node;
             TypeName = node.TypeName;
@@ -31,6 +34,7 @@ namespace FenveZa.CommsServer
             _address.MACAddress = node.MACAddress;
             _ethernetGroupId = node.EthernetGroupID;
             _ethernetNodeId = node.EthernetNodeID;
+            _interfaceAddress = interfaceAddress == null ? null : CommsAddress.CreateIPAddress(interfaceAddress);
         }
 
         /// <summary>
@@ -81,8 +85,8 @@ namespace FenveZa.CommsServer
         {
             get
             {
-                // This returns the same object as Address, so the two are always equal.
-                return _address;
+                // Null when the scanner interface had no IPv4 address.
+                return _interfaceAddress;
             }
         }
 

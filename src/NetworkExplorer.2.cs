@@ -202,8 +202,15 @@ namespace FenveZa.CommsServer
             get { return _runCommanded; }
         }
 
+        /// <summary>
+        /// The exception that ended the last explore, or null when it ran to its end or was stopped.
+        /// </summary>
+        public Exception Error { get; private set; }
+
         private void OnWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // Set before the completion event is posted, so its handlers can see a failed sweep.
+            Error = e.Error;
             // The completion event fires after a normal finish or an async Stop. StopSync clears
             // _runCommanded without setting _stopAsyncCommanded, so Dispose and a restart through
             // Go raise no completion event.
@@ -479,7 +486,8 @@ namespace FenveZa.CommsServer
                                                     firstAdapter.IsOnSameSubnet(Address);
                                                 if (!isOnFirstAdapter)
                                                 {
-                                                    _unconfiguredNodes.Add(new DiscoveredUnconfiguredNode(possibleUnconfigured));
+                                                    lock (_unconfiguredNodes)
+                                                        _unconfiguredNodes.Add(new DiscoveredUnconfiguredNode(possibleUnconfigured, firstAdapter.IpAddress));
                                                 }
                                                 else
                                                 {
@@ -542,7 +550,8 @@ namespace FenveZa.CommsServer
                                                     // as unconfigured.
                                                     if (!found)
                                                     {
-                                                        _unconfiguredNodes.Add(new DiscoveredUnconfiguredNode(possibleUnconfigured));
+                                                        lock (_unconfiguredNodes)
+                                                            _unconfiguredNodes.Add(new DiscoveredUnconfiguredNode(possibleUnconfigured, firstAdapter.IpAddress));
                                                     }
                                                 }
                                             }
@@ -604,9 +613,8 @@ namespace FenveZa.CommsServer
         // Build the list of ports that are required to search on
         private List<COMPort> RequiredComPorts()
         {
-            // Stays null when no RTU arguments are set. The serial sweep is then entered only
-            // through ALL or ONLY_SERIAL with RTU arguments present.
-            List<COMPort> ComPortsToCheckOut = null;
+            // Stays empty when no RTU arguments are set, so an ALL sweep goes on to Ethernet.
+            List<COMPort> ComPortsToCheckOut = new List<COMPort>();
             if (_arguments.RTUArguments != null)
             {
                 if (_arguments.RTUArguments.ComPorts != null)
@@ -995,32 +1003,39 @@ namespace FenveZa.CommsServer
 
         private void WorkerDoWork(object sender, DoWorkEventArgs e)
         {
-            // Tells StopSync the worker is still active. It is cleared again at the end of this
-            // method.
+            // Tells StopSync the worker is still active. It is cleared again when this method
+            // ends, by a throw too.
             _isRunning = true;
-            if (_runCommanded)
+            try
             {
-                // Serial is searched before Ethernet. The RTU nodes are therefore added first,
-                // which the duplicate removal relies on when it picks which entry to keep.
-                if (_arguments.OnProtocol == NetworkExplorerArguments.T_EXPLORE.ALL
-                    || _arguments.OnProtocol == NetworkExplorerArguments.T_EXPLORE.RTU)
+                if (_runCommanded)
                 {
-                    ExploreRTU();
+                    // Serial is searched before Ethernet. The RTU nodes are therefore added first,
+                    // which the duplicate removal relies on when it picks which entry to keep.
+                    if (_arguments.OnProtocol == NetworkExplorerArguments.T_EXPLORE.ALL
+                        || _arguments.OnProtocol == NetworkExplorerArguments.T_EXPLORE.RTU)
+                    {
+                        ExploreRTU();
+                    }
                 }
+                if (_runCommanded)
+                {
+                    if (_arguments.OnProtocol == NetworkExplorerArguments.T_EXPLORE.ALL
+                        || _arguments.OnProtocol == NetworkExplorerArguments.T_EXPLORE.ETHERNET)
+                    {
+                        ExploreEthernet();
+                    }
+                }
+                // Comms are stopped even if neither sweep ran.
+                _commsUser.Stop();
+                // Check for and remove duplicates - can only be Ethernet and RTU, prefer ethernet
+                lock (_drives)
+                    FindAndDeleteDuplicates();
             }
-            if (_runCommanded)
+            finally
             {
-                if (_arguments.OnProtocol == NetworkExplorerArguments.T_EXPLORE.ALL
-                    || _arguments.OnProtocol == NetworkExplorerArguments.T_EXPLORE.ETHERNET)
-                {
-                    ExploreEthernet();
-                }
+                _isRunning = false;
             }
-            // Comms are stopped even if neither sweep ran.
-            _commsUser.Stop();
-            // Check for and remove duplicates - can only be Ethernet and RTU, prefer ethernet
-            FindAndDeleteDuplicates();
-            _isRunning = false;
         }
 
         private void FindAndDeleteDuplicates()

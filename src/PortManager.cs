@@ -282,16 +282,16 @@ namespace FenveZa.CommsServer
       Status = T_STATUS.OK;
       DataLoop TheLoop = null;
       Status = T_STATUS.FAILED_TO_REGISTER;
-      // ForProtocol takes the list lock itself, so it is called before the per-port lock to keep
-      // the lock order consistent.
+      // ForProtocol takes the list lock itself, and the loop is then taken under that same lock,
+      // which ReleaseLoop also holds while it counts down and disposes a loop.
       ThePort = ForProtocol(TheProtocol, out Status);//At this stage CommManager must be unlocked to avoid deadlock
       if (Status == T_STATUS.OK)
       {
-        lock (ThePort)
+        lock (mPorts)
         {
           if (ThePort.TheLoop == null)
           {
-            // The loop is created under the port lock so two callers cannot start two loops on the
+            // The loop is created under the list lock so two callers cannot start two loops on the
             // same port.
             TheLoop = new DataLoop(TheProtocol, out Status);
             if (Status == T_STATUS.OK)
@@ -301,8 +301,10 @@ namespace FenveZa.CommsServer
             }
             else
             {
-              // The port reference taken above is not released when the loop fails to start.
+              // The port reference taken above is given back when the loop fails to start.
               TheLoop.Dispose();
+              ReleasePort(ThePort);
+              TheLoop = null;
             }
           }
           else

@@ -136,7 +136,8 @@ namespace FenveZa.CommsServer.Tests
             SimulatedNetwork.AddUnconfiguredNode(unconfigured);
             try
             {
-                var arguments = new NetworkExplorerArguments(new NetworkExplorerEthernetArguments());
+                // Both links, with no serial arguments: only Ethernet is swept.
+                var arguments = new NetworkExplorerArguments(NetworkExplorerArguments.T_EXPLORE.ALL, null, new NetworkExplorerEthernetArguments());
                 Sweep sweep = new Sweep().Run(arguments);
 
                 Assert.Equal(arguments.EthernetArguments.NetworkInterfaces, sweep.LookedOn);
@@ -152,6 +153,8 @@ namespace FenveZa.CommsServer.Tests
                 Assert.Equal("(127.0.0.72)", spare.Address.WholeAddressAsString);
                 Assert.Equal("02:00:00:00:00:48", spare.Address.MACAddress);
                 Assert.Equal("255.0.0.0", spare.Address.Netmask);
+                // Found off this machine's subnets, through the adapter it was swept on.
+                Assert.Contains(spare.InterfaceAddress.IpAddress, arguments.EthernetArguments.NetworkInterfaces.Select(n => new NetworkInterfaceData(n).IpAddress));
             }
             finally
             {

@@ -6,6 +6,7 @@
  */
 #include <dirent.h>
 #include <errno.h>
+#include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -20,12 +21,12 @@ typedef struct {
     unsigned char Data4[8];
 } GUID;
 
-/* SP_DEVINFO_DATA; cbSize is 28 in the 32-bit layout and sizeof (32) in the 64-bit one. */
+/* SP_DEVINFO_DATA; its size, which cbSize must hold, is 28 in a 32-bit process and 32 in a 64-bit one. */
 typedef struct {
     DWORD cbSize;
     GUID ClassGuid;
     DWORD DevInst;
-    unsigned long long Reserved;
+    uintptr_t Reserved;
 } SP_DEVINFO_DATA;
 
 #define DIGCF_PRESENT 0x2
@@ -125,7 +126,7 @@ BOOL SetupDiEnumDeviceInfo(void *deviceInfoSet, DWORD memberIndex, SP_DEVINFO_DA
         errno = 6;                                      /* ERROR_INVALID_HANDLE */
         return 0;
     }
-    if (deviceInfoData->cbSize != 28 && deviceInfoData->cbSize != sizeof(SP_DEVINFO_DATA)) {
+    if (deviceInfoData->cbSize != sizeof(SP_DEVINFO_DATA)) {
         errno = 1784;                                   /* ERROR_INVALID_USER_BUFFER */
         return 0;
     }
