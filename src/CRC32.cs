@@ -62,9 +62,8 @@ namespace FenveZa.CommsServer
             // Offset at or past Length returns the CRC of no data.
             for (int index = Offset; index < Length; index++)
             {
-                // Reverse mode reads Data[Length - 1 - index], which only mirrors the forward
-                // range when Offset is 0.
-                byte Byte = (Direction == T_CRC_DIRECTION.FORWARD_INCREMENT) ? Data[index] : Data[Length - (1+index)];
+                // Reverse mode reads the same range from Length - 1 down to Offset.
+                byte Byte = (Direction == T_CRC_DIRECTION.FORWARD_INCREMENT) ? Data[index] : Data[Length + Offset - (1+index)];
                 CRC = FeedByteIntoCRC(CRC, Byte);
             }
             return FinaliseCRCCalculation(CRC);

@@ -52,15 +52,14 @@ namespace FenveZa.CommsServer
             if (fileSize > 0)
             {
                 // integer divide is fine as percentage value does not need to be exact.
-                progressPercentage = (bytesTransferred * 100) / fileSize;    
+                progressPercentage = (int)((bytesTransferred * 100L) / fileSize);
             }
 
             // clamp progress percentage within 0 <-> 100
             progressPercentage = progressPercentage < 0 ? 0 : progressPercentage > 100 ? 100 : progressPercentage;
 
-            // Example: 512 of 2048 bytes gives 25. More bytes than fileSize clamps to 100. Above
-            // 21,474,836 bytes the multiply by 100 exceeds int.MaxValue. Unchecked arithmetic then
-            // wraps the value, and the clamp forces it into 0-100.
+            // Example: 512 of 2048 bytes gives 25. More bytes than fileSize clamps to 100. The
+            // multiply by 100 is done in 64 bits, so large files do not overflow it.
             ProgressPercentage = progressPercentage;
             ElapsedTime = elapsedTime;
         }

@@ -416,10 +416,9 @@ namespace FenveZa.CommsServer
         private static SmlProcessingResult ValidateSmlHeader(byte[] data)
         {
             // Require minimum operation of Identification + Version
-            if (data == null || data.Length < 9)
+            if (data == null || data.Length < 10)
             {
-                // Nine bytes is the 8-byte header plus one byte; the section count read later
-                // takes two.
+                // Ten bytes is the 8-byte header plus the two-byte section count read later.
                 return SmlProcessingResult.FailedUnrecognisedFormat;
             }
 

@@ -4,8 +4,8 @@ using FenveZa.CommsServer.Internal;
 namespace FenveZa.CommsServer
 {
     /// <summary>
-    /// Holds the requests of one section in the order they were added; the order decides how
-    /// responses are matched.
+    /// Holds the requests of one section in the order they were added; a request's place is the
+    /// index its response is matched by.
     /// </summary>
     sealed class SmlSection
     {

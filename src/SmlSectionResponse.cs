@@ -44,15 +44,13 @@ namespace FenveZa.CommsServer
                                                       ref temporaryOffset,
                                                       out ushort responseCount);
             var sml = new SmlSectionResponse();
-            IEnumerator<KeyValuePair<CommsAddress, ECMPUserRequest>> requests = null;
 
-            // If the request was supplied, this constructor will process the Response object for each,
-            // in order.
+            // If the request was supplied, this constructor will process the Response object for each
+            // against the request at the reply's index.
             if (requestSection != null)
             {
                 // Shares the request list with the section and does not copy it.
                 sml.Requests = requestSection.Requests;
-                requests = requestSection.Requests.GetEnumerator();
             }
 
             for (var i = 0; i < responseCount; i++)
@@ -86,8 +84,8 @@ namespace FenveZa.CommsServer
                 // Parse the ECMP message
                 var responseStartingOffset = temporaryOffset;
 
-                // Messages with a non-zero status are skipped without using up a request, so later
-                // replies may be paired with earlier requests.
+                // Messages with a non-zero status are skipped; each reply is paired with its
+                // request by index.
                 if (statusCode == 0 &&
                     ecmpEngine.ParseECMPHeader(data,
                                                embeddedSize,
@@ -111,10 +109,10 @@ namespace FenveZa.CommsServer
 
                     ECMPUserRequest originalRequest = null;
 
-                    if (requests != null &&
-                        requests.MoveNext())
+                    if (requestSection != null &&
+                        index < sml.Requests.Count)
                     {
-                        originalRequest = requests.Current.Value;
+                        originalRequest = sml.Requests[index].Value;
                     }
 
                     MessageQueue.HandleResponse(message,

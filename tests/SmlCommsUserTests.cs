@@ -23,12 +23,16 @@ namespace FenveZa.CommsServer.Tests
 
         private static byte[] Be32(uint v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
 
-        /// <summary>A response file: header, section table, and one reply per section.</summary>
-        private static byte[] ResponseFile(params byte[][] replies)
+        /// <summary>One message of a section reply: index, its check byte, status, length and the reply.</summary>
+        private static byte[] Message(int index, int status, byte[] reply) =>
+            new[] { (byte)index, (byte)(index ^ 0x55) }.Concat(Be16(status)).Concat(Be16(reply.Length)).Concat(reply).ToArray();
+
+        private static byte[] Section(params byte[][] messages) => Be16(messages.Length).Concat(messages.SelectMany(m => m)).ToArray();
+
+        /// <summary>A response file: header, section table, and the sections.</summary>
+        private static byte[] ResponseFile(params byte[][] sections)
         {
-            var sections = replies.Select(reply =>
-                Be16(1).Concat(new byte[] { 0, 0x55 }).Concat(Be16(0)).Concat(Be16(reply.Length)).Concat(reply).ToArray()).ToList();
-            var body = new List<byte>(Be16(sections.Count));
+            var body = new List<byte>(Be16(sections.Length));
             uint offset = 0;
             foreach (var s in sections) { body.AddRange(Be32(offset)); offset += (uint)s.Length; }
             foreach (var s in sections) body.AddRange(s);
@@ -40,8 +44,10 @@ namespace FenveZa.CommsServer.Tests
 
         /// <summary>The replies to QueueReadAndWrite's sections: the read gives 1500, the write succeeds.</summary>
         private static byte[] ReadAndWriteReplies() => ResponseFile(
-            new byte[] { 0x01, 0x00, 0x02, 0x03, 0xFC, 0x90, 0x00, 0x01, 0x00, 0x05, 0x00, 0x00, 0x05, 0xDC },
-            new byte[] { 0x01, 0x00, 0x03, 0x03, 0xFC, 0x92, 0x00, 0x01, 0x00 });
+            Section(Message(0, 0, ReadReply)), Section(Message(0, 0, new byte[] { 0x01, 0x00, 0x03, 0x03, 0xFC, 0x92, 0x00, 0x01, 0x00 })));
+
+        /// <summary>A read reply giving 1500.</summary>
+        private static readonly byte[] ReadReply = { 0x01, 0x00, 0x02, 0x03, 0xFC, 0x90, 0x00, 0x01, 0x00, 0x05, 0x00, 0x00, 0x05, 0xDC };
 
         [Fact]
         public void WriteSmlLaysOutSectionsAndProcessResponseDecodesReplies()
@@ -79,6 +85,24 @@ namespace FenveZa.CommsServer.Tests
         }
 
         [Fact]
+        public void ProcessResponsePairsEachReplyWithTheRequestAtItsIndex()
+        {
+            var sml = new SmlCommsUser();
+            sml.Go();
+            var first = new ECMPReadRequest(1, 21);
+            var second = new ECMPReadRequest(1, 22);
+            sml.Read(first);
+            sml.Read(second);
+            // The first message failed and carries no reply; the second answers its own request.
+            byte[] response = ResponseFile(Section(Message(0, 1, new byte[0]), Message(1, 0, ReadReply)));
+
+            Assert.Equal(SmlProcessingResult.Ok, sml.ProcessResponse(response, out var responses));
+            var read = Assert.IsType<ECMPReadResponse>(responses.Single().Responses.Single());
+            Assert.Same(second, read.Request);
+            Assert.False(responses.Single().FullyProcessed);
+        }
+
+        [Fact]
         public void EmbeddedMessageForAnIpAddressHasNoEthernetTag()
         {
             var sml = new SmlCommsUser { CommsAddress = CommsAddress.CreateIPAddressWithOption("127.0.0.1", 2) };
@@ -94,8 +118,7 @@ namespace FenveZa.CommsServer.Tests
         public void ProcessResponseRejectsBadCrcAndUnknownHeader()
         {
             var sml = QueueReadAndWrite();
-            byte[] response = ResponseFile(
-                new byte[] { 0x01, 0x00, 0x02, 0x03, 0xFC, 0x90, 0x00, 0x01, 0x00, 0x05, 0x00, 0x00, 0x05, 0xDC });
+            byte[] response = ResponseFile(Section(Message(0, 0, ReadReply)));
             response[response.Length - 1] ^= 0xFF;
             Assert.Equal(SmlProcessingResult.FailedCrc, sml.ProcessResponse(response, out _));
 
