@@ -109,8 +109,8 @@ namespace FenveZa.CommsServer
 
                     ECMPUserRequest originalRequest = null;
 
-                    if (requestSection != null &&
-                        index < sml.Requests.Count)
+                    // Requests stays empty when no section was supplied, so no request is paired.
+                    if (index < sml.Requests.Count)
                     {
                         originalRequest = sml.Requests[index].Value;
                     }
