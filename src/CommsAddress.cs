@@ -10,7 +10,7 @@ namespace FenveZa.CommsServer
 {
     /// <summary>
     /// This is a class used to contain the concept of an ECMP Address...these can have several different formats:
-    /// - Modbus/RTU addressing: <num_script_address></num_script_address>
+    /// - Modbus/RTU addressing: node or node.slot, e.g. 5 or 5.3
     /// - Legacy TCP/IP tunnel: (a.b.c.d ip address).tunnel addr
     /// - new Ethernets: a.b.c.d
     /// </summary>
@@ -452,7 +452,7 @@ namespace FenveZa.CommsServer
         /// </summary>
         /// <param name="address">
         /// The address to pase. Possible strings are:
-        /// <num_script_address></num_script_address>
+        /// node or node.slot, e.g. 5 or 5.3
         /// (<tunnel address>).<uim tunnel address>e.g. (192.168.0.1).3
         /// <tunnel address>e.g. 192.168.0.1
         /// </param>

@@ -31,14 +31,14 @@
             public ParameterAddress(int slot, int menu, int parameter)
                 : this(
                     T_PARAMETER_ADDRESSING_SCHEME.SLOT_SPECIFIC, slot, menu, parameter,
-                    (string) null)
+                    null)
             {
             }
 
             public ParameterAddress(int menu, int parameter)
                 : this(
                     T_PARAMETER_ADDRESSING_SCHEME.STANDARD, null, menu, parameter,
-                    (string) null)
+                    null)
             {
             }
 

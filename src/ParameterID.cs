@@ -68,12 +68,11 @@ namespace FenveZa.CommsServer
 
         public static ParameterID ParameterBlock(int menu, int parameter, int count)
         {
-            var id = new ParameterID(menu, parameter)
+            return new ParameterID(menu, parameter)
                 {
                     BlockCount = count,
                     AddressingScheme = T_PARAMETER_ADDRESSING_SCHEME.PARAMETER_BLOCK
                 };
-            return id;
         }
 
         public static ParameterID Null(int nullCount)

@@ -64,7 +64,7 @@ namespace FenveZa.CommsServer
         /// </summary>
         public override bool Equals(object obj)
         {
-            if(((obj as ParameterValue)==null))
+            if ((obj as ParameterValue) == null)
                 // check that it is a valid thing to compare against
                 return false;
 
@@ -167,27 +167,27 @@ namespace FenveZa.CommsServer
                     break;
 
                 case T_PARAMETER_ACCESS_DATA.INT32_TYPE:
-                    ByteManipulators.ToBigEndianBytesINT32(Frame, ref From, (Int32)this.INTData);
+                    ByteManipulators.ToBigEndianBytesINT32(Frame, ref From, this.INTData);
                     break;
 
                 case T_PARAMETER_ACCESS_DATA.UINT32_TYPE:
-                    ByteManipulators.ToBigEndianBytesUINT32(Frame, ref From, (UInt32)this.UINTData);
+                    ByteManipulators.ToBigEndianBytesUINT32(Frame, ref From, this.UINTData);
                     break;
 
                 case T_PARAMETER_ACCESS_DATA.INT64_TYPE:
-                    ByteManipulators.ToBigEndianBytesINT64(Frame, ref From, (Int64)this.INT64Data);
+                    ByteManipulators.ToBigEndianBytesINT64(Frame, ref From, this.INT64Data);
                     break;
 
                 case T_PARAMETER_ACCESS_DATA.UINT64_TYPE:
-                    ByteManipulators.ToBigEndianBytesUINT64(Frame, ref From, (UInt64)this.UINT64Data);
+                    ByteManipulators.ToBigEndianBytesUINT64(Frame, ref From, this.UINT64Data);
                     break;
 
                 case T_PARAMETER_ACCESS_DATA.SINGLE_TYPE:
-                    ByteManipulators.ToBigEndianBytesSINGLE(Frame, ref From, (Single)this.SINGLEData);
+                    ByteManipulators.ToBigEndianBytesSINGLE(Frame, ref From, this.SINGLEData);
                     break;
 
                 case T_PARAMETER_ACCESS_DATA.DOUBLE_TYPE:
-                    ByteManipulators.ToBigEndianBytesDOUBLE(Frame, ref From, (double)this.DOUBLEData);
+                    ByteManipulators.ToBigEndianBytesDOUBLE(Frame, ref From, this.DOUBLEData);
                     break;
 
                 case T_PARAMETER_ACCESS_DATA.STRING_ID_TYPE:
@@ -269,7 +269,7 @@ namespace FenveZa.CommsServer
                     break;
 
                 case T_PARAMETER_ACCESS_DATA.UINT8_TYPE:
-                    Value.UINTData = ((uint)Frame[From] & 0xFF);
+                    Value.UINTData = Frame[From];
                     From += 1;
                     break;
 

@@ -39,10 +39,10 @@ namespace FenveZa.CommsServer
     public static Time64 FromMilliseconds(UInt32 milliseconds)
     {
       // Splits whole seconds off; for example 2500 ms gives 2 s and 500 ms left over.
-      var milli = (UInt32)(milliseconds / (UInt32)1000);
+      var wholeSeconds = milliseconds / 1000;
       // The remainder is below 1000 ms, so times 1000000 it stays below 10^9 ns and fits in
       // UInt32; 2500 ms gives 500000000 ns.
-      return new Time64(milli, (UInt32)((milliseconds - (milli * (UInt32)1000)) * 1000000));
+      return new Time64(wholeSeconds, (milliseconds - wholeSeconds * 1000) * 1000000);
     }
 
 
@@ -53,9 +53,9 @@ namespace FenveZa.CommsServer
     /// <returns>The 64-bit time structure</returns>
     public static Time64 FromMicroseconds(UInt32 microseconds)
     {
-      var micro = (UInt32)(microseconds / (UInt32)1000000);
+      var wholeSeconds = microseconds / 1000000;
       // For example 2500000 us gives 2 s and 500000 us, which is 500000000 ns.
-      return new Time64(micro, (UInt32)((microseconds - (micro * (UInt32)1000000)) * 1000));
+      return new Time64(wholeSeconds, (microseconds - wholeSeconds * 1000000) * 1000);
     }
 
     /// <summary>

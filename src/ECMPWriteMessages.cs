@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using FenveZa.Comms ;
+using FenveZa.Comms;
 
 
 namespace FenveZa.CommsServer
@@ -26,8 +26,8 @@ namespace FenveZa.CommsServer
         /// </summary>
         public ECMPWriteRequest(int menu, int parameter, ParameterValue value, int dpos)
 		{
-            ParameterIDAndValueAndDPs newp = new ParameterIDAndValueAndDPs(new ParameterID(menu, parameter), value, dpos);
-            this.Parameters = new List<ParameterIDAndValueAndDPs>( new ParameterIDAndValueAndDPs[] { newp });
+            ParameterIDAndValueAndDPs parameterEntry = new ParameterIDAndValueAndDPs(new ParameterID(menu, parameter), value, dpos);
+            this.Parameters = new List<ParameterIDAndValueAndDPs>( new ParameterIDAndValueAndDPs[] { parameterEntry });
 		}
 
         /// <summary>
@@ -35,14 +35,14 @@ namespace FenveZa.CommsServer
         /// </summary>
         public ECMPWriteRequest(int slot, int menu, int parameter, ParameterValue value, int dpos)
 		{
-            ParameterIDAndValueAndDPs newp = new ParameterIDAndValueAndDPs(new ParameterID(slot, menu, parameter), value, dpos);
-            this.Parameters = new List<ParameterIDAndValueAndDPs>(new ParameterIDAndValueAndDPs[] { newp });
+            ParameterIDAndValueAndDPs parameterEntry = new ParameterIDAndValueAndDPs(new ParameterID(slot, menu, parameter), value, dpos);
+            this.Parameters = new List<ParameterIDAndValueAndDPs>(new ParameterIDAndValueAndDPs[] { parameterEntry });
 		}
 
         public ECMPWriteRequest(ParameterID parameter, ParameterValue value, int dpos)
         {
-            ParameterIDAndValueAndDPs newp = new ParameterIDAndValueAndDPs(parameter, value, dpos);
-            this.Parameters = new List<ParameterIDAndValueAndDPs>(new ParameterIDAndValueAndDPs[] { newp });
+            ParameterIDAndValueAndDPs parameterEntry = new ParameterIDAndValueAndDPs(parameter, value, dpos);
+            this.Parameters = new List<ParameterIDAndValueAndDPs>(new ParameterIDAndValueAndDPs[] { parameterEntry });
         }
 
         /// <summary>
@@ -55,16 +55,16 @@ namespace FenveZa.CommsServer
             {
                 T_PARAMETER_ADDRESSING_SCHEME? scheme = null;
 
-                foreach (ParameterIDAndValueAndDPs pind in Parameters)
+                foreach (ParameterIDAndValueAndDPs parameterEntry in Parameters)
                 {
                     if (scheme != null)
                     {
-                        if (scheme.Value != pind.ParameterID.AddressingScheme)
+                        if (scheme.Value != parameterEntry.ParameterID.AddressingScheme)
                             throw new ApplicationException("Mixed addressing schemes for parameter read");
                     }
                     else
                     {
-                        scheme = pind.ParameterID.AddressingScheme;
+                        scheme = parameterEntry.ParameterID.AddressingScheme;
                     }
                 }
                 // Reached with a null scheme only when Parameters is empty.
