@@ -150,14 +150,14 @@ namespace FenveZa.CommsServer
 
         public T_RESPONSE_STATUS Write(CommsAddress Address, ECMPWriteRequest Request, out ECMPWriteResponse Response)
         {
-            T_RESPONSE_STATUS write = TransmitAndGetResponse(Address, Request, out Response);
+            T_RESPONSE_STATUS status = TransmitAndGetResponse(Address, Request, out Response);
             if (mPort != null)
             {
                 // Runs whatever the write status was, so the loop parameters are invalidated even
                 // after a failed write.
                 mPort.InvalidateLoopParameters(Address, Request.Parameters);
             }
-            return write;
+            return status;
         }
 
         public T_RESPONSE_STATUS ObjectInfo(CommsAddress Address, ECMPObjectInfoRequest Request, out ECMPObjectInfoResponse Response)
@@ -273,8 +273,8 @@ namespace FenveZa.CommsServer
             T_RESPONSE_STATUS Status = T_RESPONSE_STATUS.FAILED_TO_TRANSMIT;
             // Passing this as the notification target is what routes the reply to
             // HandleMessageQueueResponse and releases the wait.
-            T_STATUS Request = Transmit(new MessageQueueRequest(address, request, this));
-            if (Request == T_STATUS.OK)
+            T_STATUS transmitStatus = Transmit(new MessageQueueRequest(address, request, this));
+            if (transmitStatus == T_STATUS.OK)
             {
                 object TheGenericResponse;
                 WaitForResponse(out TheGenericResponse, out Status);
@@ -337,7 +337,7 @@ namespace FenveZa.CommsServer
                 // The response is stored before the semaphore is released, so the woken thread
                 // reads this response.
                 mResponse = TheResponse;
-            };
+            }
 
             try
             {
@@ -355,7 +355,7 @@ namespace FenveZa.CommsServer
                 // Only the latest update is kept; Transmit clears it at the start of each request.
                 FileTransferProgress = new FileTransferProgressChangedEventArgs(targetFileName, fileSize, bytesTransferred, elapsedTime);
                 
-            };
+            }
         }
         #endregion
 

@@ -30,7 +30,7 @@ namespace FenveZa.CommsServer
         #region Private methods
         [DllImport("setupapi.dll", SetLastError = true)]
         private static extern bool SetupDiClassGuidsFromNameA(
-            string classN,
+            string className,
             ref Guid guids,
             uint classNameSize,
             ref uint reqSize);

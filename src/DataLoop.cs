@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using FenveZa.CommsServer;
 using System.ComponentModel;
 
 namespace FenveZa.CommsServer
@@ -210,10 +209,6 @@ namespace FenveZa.CommsServer
             mResponseStatus = T_RESPONSE_STATUS.FAILED_FILE_ERROR_RESPONSE;
             mASyncUser = new ASynchronousCommsUser();
             status = mASyncUser.Go(theProtocol);
-            // mWorker is always null at this point in a new instance, so this return never happens
-            // here.
-            if (mWorker != null)
-                return;
             mASyncUser.Response += new ASynchronousCommsUser.ResponseHandler(mASyncUser_Response);
             mWorker = new BackgroundWorker();
             mWorker.WorkerSupportsCancellation = true;
@@ -244,7 +239,7 @@ namespace FenveZa.CommsServer
         void mASyncUser_Response(ASynchronousCommsUser user, object theResponseData, T_RESPONSE_STATUS status)
         {
             ECMPReadWithTypeResponse readResponse = null;
-            if (theResponseData != null && theResponseData is ECMPReadWithTypeResponse)
+            if (theResponseData is ECMPReadWithTypeResponse)
                 readResponse = (ECMPReadWithTypeResponse)theResponseData;
             SetResponse(readResponse, status);
             KickWorker();
@@ -615,7 +610,7 @@ namespace FenveZa.CommsServer
             {
                 foreach (LoopParameter par in Parameters)
                 {
-                    if ((par.Value.ParameterID.Equals(parID)))
+                    if (par.Value.ParameterID.Equals(parID))
                     {
                         bool OKChanged = !par.OK.Equals(theParameter.ValueAndStatus.OK);
                         bool ValueChanged = !par.Value.Value.Equals(theParameter.ValueAndStatus.Value);
@@ -643,7 +638,7 @@ namespace FenveZa.CommsServer
             {
                 foreach (LoopParameter par in Parameters)
                 {
-                    if ((par.Value.ParameterID.Equals(parID)))
+                    if (par.Value.ParameterID.Equals(parID))
                     {
                         bool OKChanged = !par.OK.Equals(theParameter.ValueAndStatus.OK);
                         par.Status = theParameter.ValueAndStatus.Status;
@@ -794,7 +789,7 @@ namespace FenveZa.CommsServer
             {
                 if (!_users.ContainsKey(user))
                     return false;
-                return _users[user].Value;
+                return _users[user].UpdatePending;
             }
 
             /// <summary>
@@ -805,23 +800,23 @@ namespace FenveZa.CommsServer
             {
                 if (!_users.ContainsKey(user))
                     return false;
-                bool result = _users[user].Value;
-                _users[user].Value = requiresUpdate;
+                bool result = _users[user].UpdatePending;
+                _users[user].UpdatePending = requiresUpdate;
                 return result;
             }
 
             /// <summary>
-            /// Value is the pending-update flag; Tag is the caller's tag, handed back with each
+            /// UpdatePending is the pending-update flag; Tag is the caller's tag, handed back with each
             /// report.
             /// </summary>
             private class UserState
             {
-                public UserState(bool TheValue, object TheTag)
+                public UserState(bool TheUpdatePending, object TheTag)
                 {
-                    Value = TheValue;
+                    UpdatePending = TheUpdatePending;
                     Tag = TheTag;
                 }
-                public bool Value
+                public bool UpdatePending
                 {
                     get;
                     set;

@@ -25,7 +25,7 @@ namespace FenveZa.CommsServer
             MAX_TRANSMIT_SIZE_UPPER = 2048,
             MAX_TRANSMIT_SIZE = 328,
             MAX_TRANSMIT_SIZE_LOWER = 32,
-            // 3 the receive buffer mirrored on the PC is 
+            // the receive buffer mirrored on the PC is 
             // restricted to the size of an ethenret MTU
             ETHERNET_MTU = 1500
         }
@@ -80,7 +80,7 @@ namespace FenveZa.CommsServer
         private Protocol.T_PROTOCOL? _protocol = null;
 
         // Start the comms server in ECMP over ethernet mode, send a message using setparameters
-        public T_STATUS StartEthernet(int WindHandle, int NotifyMessage)
+        public T_STATUS StartEthernet(int WinHandle, int NotifyMessage)
         {
             try
             {
@@ -93,7 +93,7 @@ namespace FenveZa.CommsServer
                     meCMP = new CTCOMMSSERVERLib.CTeCMPClass();
 
                 enmSIGNAL_METHOD Method = CTCOMMSSERVERLib.enmSIGNAL_METHOD.enm_SM_WINDOW;
-                CommsServerUserID = meCMP.RegisterUser(Method, WindHandle, NotifyMessage);
+                CommsServerUserID = meCMP.RegisterUser(Method, WinHandle, NotifyMessage);
 
                 // Timeouts are loaded per user ID, so this must follow registration.
                 if (IsRegistered)
@@ -128,7 +128,7 @@ namespace FenveZa.CommsServer
         }
 
         // Start the comms server in ECMP RTU mode
-        public T_STATUS StartRTU(int WindHandle, int NotifyMessage, int ComPort, BaudRate.T_BAUD_RATE BaudRate)
+        public T_STATUS StartRTU(int WinHandle, int NotifyMessage, int ComPort, BaudRate.T_BAUD_RATE BaudRate)
         {
             try
             {
@@ -141,7 +141,7 @@ namespace FenveZa.CommsServer
 
                 enmSIGNAL_METHOD Method = CTCOMMSSERVERLib.enmSIGNAL_METHOD.enm_SM_WINDOW;
                 // Windows message signalling: replies arrive through ProcessWindowsMessage.
-                CommsServerUserID = meCMP.RegisterUser(Method, WindHandle, NotifyMessage);
+                CommsServerUserID = meCMP.RegisterUser(Method, WinHandle, NotifyMessage);
 
                 if (IsRegistered)
                 {
@@ -274,11 +274,11 @@ namespace FenveZa.CommsServer
                 // Reserved Byte (0) (offset 7 or 8)
                 // Data * Bytes (offset 8 or 9)
 
-                int TageLength = Address.IsIPBased ? 4 : 0;
+                int TagLength = Address.IsIPBased ? 4 : 0;
                 // Sized with 30 spare bytes over the tag and data; only From bytes are sent.
-                byte[] TheOutputData = new byte[30 + TageLength + DataLength];
+                byte[] TheOutputData = new byte[30 + TagLength + DataLength];
 
-                int From = TageLength;
+                int From = TagLength;
 
                 ECMPHeader(Address, MessageID, ref TheOutputData, ref From);
 
@@ -329,7 +329,7 @@ namespace FenveZa.CommsServer
             if (Length > 7)
             {
                 // The Ethernet tag is only expected once StartEthernet has succeeded.
-                if (_protocol != null && _protocol == Protocol.T_PROTOCOL.ETHERNET)
+                if (_protocol == Protocol.T_PROTOCOL.ETHERNET)
                 {
                     // Check for an Ethernet header, if there is one, we check the checksum and skip past it
 
@@ -339,7 +339,7 @@ namespace FenveZa.CommsServer
                         // The length value is the combination of the first two bytes of the packet (2's complement)
                         Len = (UInt16)(Frame[From] << 8);
                         // Len is computed but never checked against Length.
-                        Len += (UInt16)Frame[From + 1];
+                        Len += Frame[From + 1];
 
                         // skip past ethernet headers (control code and command tag not needed)
                         From += 4;
@@ -426,7 +426,7 @@ namespace FenveZa.CommsServer
                 case 16: // Received frame
                     {
                         // Buffer sized to the Ethernet MTU.
-                        byte[] inputFrame = new byte[1500];
+                        byte[] inputFrame = new byte[(int)T_ECMP_CONSTANTS.ETHERNET_MTU];
 
                         // Receive the EcmpFrame via the CORE asynchronously
                         if (meCMP == null)

@@ -22,7 +22,7 @@ namespace FenveZa.CommsServer
     {
       // Defaults to the empty name and the ATTRIB attribute until set by the caller.
       TargetFileName = "";
-      RequestedAttribute = global::FenveZa.CommsServer.T_FILE_ATTRIBUTE_TYPE.ATTRIB;
+      RequestedAttribute = T_FILE_ATTRIBUTE_TYPE.ATTRIB;
     }
   }
 }

@@ -30,7 +30,7 @@ namespace FenveZa.CommsServer
     {
       TargetFileName = "";
       // A failure default, replaced when a real result is filled in.
-      Status = global::FenveZa.CommsServer.T_FILE_STATUS.FAIL_CRC;
+      Status = T_FILE_STATUS.FAIL_CRC;
       FileAttributes = new List<FileAttributeValue>();
     }
   }

@@ -42,7 +42,7 @@ namespace FenveZa.CommsServer
       // Keeps the originating request for matching by the caller.
       Request = TheRequest;
       TargetFileName = "";
-      Status = global::FenveZa.CommsServer.T_FILE_STATUS.FAIL_CRC;
+      Status = T_FILE_STATUS.FAIL_CRC;
       // A one-byte placeholder so Bytes is never null before a real read fills it.
       Bytes = new Byte[1];//Dummy
     }

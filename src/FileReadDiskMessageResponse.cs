@@ -37,7 +37,7 @@ namespace FenveZa.CommsServer
       Request = TheRequest;
       TargetFileName = "";
       // Defaults to a failure status until the result is filled in.
-      Status = global::FenveZa.CommsServer.T_FILE_STATUS.FAIL_CRC;
+      Status = T_FILE_STATUS.FAIL_CRC;
     }
   }
 }

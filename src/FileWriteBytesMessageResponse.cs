@@ -14,7 +14,7 @@ namespace FenveZa.CommsServer
       // Keeps the originating request for matching by the caller.
       Request = request;
       // A failure default so an unfilled response does not read as success.
-      Status = global::FenveZa.CommsServer.T_FILE_STATUS.FAIL_CRC;
+      Status = T_FILE_STATUS.FAIL_CRC;
     }
   }
 }

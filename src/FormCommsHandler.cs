@@ -13,7 +13,7 @@ namespace FenveZa.CommsServer
     /// Notification message ids are allocated upward from this base, so the first engine gets one
     /// above it.
     /// </summary>
-    private const int mNotificationMessageID = 40002;
+    private const int NotificationMessageIDBase = 40002;
     private Dictionary<int, ECMPTxRxLayer> mEngines;
     private List<int> mFreeMessageIDs;
     private int mLastMessageID;
@@ -28,7 +28,7 @@ namespace FenveZa.CommsServer
       mEngines = new Dictionary<int, ECMPTxRxLayer>();
       mFreeMessageIDs = new List<int>();
       // The first engine registered gets the base plus one.
-      mLastMessageID = mNotificationMessageID;
+      mLastMessageID = NotificationMessageIDBase;
       InitializeComponent();
       this.HandleCreated += delegate(object o, EventArgs e)
       {

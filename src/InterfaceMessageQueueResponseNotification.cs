@@ -18,6 +18,6 @@ namespace FenveZa.CommsServer
         void HandleFileTransferProgressUpdate(   string                      targetFileName,
                                                  int                         fileSize,
                                                  int                         bytesTransferred,
-                                                 TimeSpan                    elaspedTime );
+                                                 TimeSpan                    elapsedTime );
     }
 }

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
-using System.Diagnostics;
 using System.Windows.Forms;
 
 namespace FenveZa.CommsServer
@@ -11,14 +9,11 @@ namespace FenveZa.CommsServer
 		private List<MessageQueueRequest> mMessages = new List<MessageQueueRequest>();
 		private PortServerCommand mPortCommand = new PortServerCommand();
 		private SimpleSemaphore mQSemaphore = new SimpleSemaphore();
-		private System.ComponentModel.BackgroundWorker mWorker = new System.ComponentModel.BackgroundWorker();
+		private System.ComponentModel.BackgroundWorker mWorker;
 		private static FormCommsHandler mWindow;
 
 		public static FormCommsHandler FormHandler { get { return mWindow; } set { mWindow = value; } }
-		private int mHandle;
-		private int mLastTxDelay = -1;
 		private ECMPTxRxLayer mEngine;
-		Stopwatch mStopWatch = new Stopwatch();
 
 		private MessageQueueRequest _currentRequest;
 
@@ -30,14 +25,6 @@ namespace FenveZa.CommsServer
 			mWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(mWorker_DoWork);
 			mWorker.RunWorkerAsync();
 		}
-
-		/// <summary>
-		/// This is done on a thread, so a command can be transmitted, while
-		/// waiting for a reply.  Waiting cannot be done on the user interface
-		/// thread without the risk of the command layer messages not being
-		/// sent to the underlying engine.
-		/// </summary>
-		/// <param name="TheMessage"></param>
 
 		public MessageQueueRequest FindMessageFromRequest(ECMPUserRequest request)
 		{
@@ -103,10 +90,8 @@ namespace FenveZa.CommsServer
 
 		public T_STATUS Go(Protocol TheProtocol)
 		{
-			T_STATUS metStatus = T_STATUS.OK;
-			StartMessage TheMessage = new StartMessage(TheProtocol, 0);
-			AddMessage(TheMessage);
-			return metStatus;
+			AddMessage(new StartMessage(TheProtocol, 0));
+			return T_STATUS.OK;
 		}
 
 		/// <summary>
@@ -171,10 +156,10 @@ namespace FenveZa.CommsServer
 
             // The target answers with an open response. Write-only and not-found both count as
             // success here, and the caller reads the detail from FileStatus.
-            if (((Data as object) as ECMPFileOpenMessageResponse) != null)
+            if ((Data as ECMPFileOpenMessageResponse) != null)
             {
                 //Check how the target responded to the open request
-                ECMPFileOpenMessageResponse resp = (ECMPFileOpenMessageResponse)(object)Data;
+                ECMPFileOpenMessageResponse resp = (ECMPFileOpenMessageResponse)Data;
                 response.FileStatus = resp.Status;
                 
                 if(resp.Status == T_FILE_STATUS.FAIL_WRITE_ONLY || resp.Status == T_FILE_STATUS.FAIL_FILE_NOT_FOUND)
@@ -202,9 +187,9 @@ namespace FenveZa.CommsServer
                         return T_RESPONSE_STATUS.RESPONSE_TIMED_OUT;
                     }
 
-                    if (((Data as object) as ECMPFileCloseMessageResponse) != null)
+                    if ((Data as ECMPFileCloseMessageResponse) != null)
                     {
-                        ECMPFileCloseMessageResponse closeResponse = (ECMPFileCloseMessageResponse)(object)Data;
+                        ECMPFileCloseMessageResponse closeResponse = (ECMPFileCloseMessageResponse)Data;
                         if (closeResponse.OK)
                         {
                             return T_RESPONSE_STATUS.OK;
@@ -260,9 +245,9 @@ namespace FenveZa.CommsServer
 				return Status;
 			}
 
-			if (((Data as object) as ECMPFileOpenMessageResponse) != null)
+			if ((Data as ECMPFileOpenMessageResponse) != null)
 			{
-				ECMPFileOpenMessageResponse resp = (ECMPFileOpenMessageResponse)(object)Data;
+				ECMPFileOpenMessageResponse resp = (ECMPFileOpenMessageResponse)Data;
 				if (resp.OK)
 				{
 					int iLength = 0;
@@ -279,9 +264,9 @@ namespace FenveZa.CommsServer
                         return Status;
                     }
 
-                    if (((Data as object) as ECMPFileInfoMessageResponse) != null)
+                    if ((Data as ECMPFileInfoMessageResponse) != null)
                     {
-                        ECMPFileInfoMessageResponse info = (ECMPFileInfoMessageResponse)(object)Data;
+                        ECMPFileInfoMessageResponse info = (ECMPFileInfoMessageResponse)Data;
                         if(info.OK)
                         {
                             // The length is used only for progress reports. If the info request
@@ -312,9 +297,9 @@ namespace FenveZa.CommsServer
 							return Status;
 						}
 
-                        if (((Data as object) as ECMPFileReadMessageResponse) != null)
+                        if ((Data as ECMPFileReadMessageResponse) != null)
 						{
-							ECMPFileReadMessageResponse response = (ECMPFileReadMessageResponse)(object)Data;
+							ECMPFileReadMessageResponse response = (ECMPFileReadMessageResponse)Data;
 							if (response.OK)
 							{
                                 bMore = response.Status == T_FILE_STATUS.OK_MORE_DATA;
@@ -347,12 +332,12 @@ namespace FenveZa.CommsServer
 					{
 						iBytesRead += list[i].Length;
 					}
-					byte[] Dto = new byte[iBytesRead];
+					byte[] fileBytes = new byte[iBytesRead];
 					foreach (byte[] item in list)
 					{
 						for (int j = 0; j < item.Length; j++)
 						{
-							Dto[iIndex] = item[j];
+							fileBytes[iIndex] = item[j];
 							iIndex++;
 						}
 					}
@@ -361,8 +346,8 @@ namespace FenveZa.CommsServer
 
 					// The close carries the total byte count and the CRC of what was received, so
 					// the target can check them.
-					CrcComputed = CRC32.Calculate(Dto, Dto.Length, CRC32.T_CRC_DIRECTION.FORWARD_INCREMENT);
-					data = Dto;
+					CrcComputed = CRC32.Calculate(fileBytes, fileBytes.Length, CRC32.T_CRC_DIRECTION.FORWARD_INCREMENT);
+					data = fileBytes;
 
 
 					ECMPFileCloseMessageRequest close = ECMPFileCloseMessageRequest.CreateFileClose(resp.FileHandle, iBytesRead, CrcComputed);
@@ -379,9 +364,9 @@ namespace FenveZa.CommsServer
 							return T_RESPONSE_STATUS.RESPONSE_TIMED_OUT;
 						}
 
-						if (((Data as object) as ECMPFileCloseMessageResponse) != null)
+						if ((Data as ECMPFileCloseMessageResponse) != null)
 						{
-							ECMPFileCloseMessageResponse closeResponse = (ECMPFileCloseMessageResponse)(object)Data;
+							ECMPFileCloseMessageResponse closeResponse = (ECMPFileCloseMessageResponse)Data;
 							// A cancel is reported only after the close has been answered, so the
 							// handle is released either way.
 							if (!_cancelTransfer)
@@ -430,8 +415,8 @@ namespace FenveZa.CommsServer
 			FileAccessMode Mode = new FileAccessMode();
 			Mode.Mode = T_FILE_MODE.CREATE_DIRECTORY;
 			FolderCreator.AccessMode = Mode;
-			T_STATUS metStatus1 = mEngine.Transmit(address, FolderCreator);
-            if (metStatus1 != T_STATUS.OK)
+			T_STATUS metStatus = mEngine.Transmit(address, FolderCreator);
+            if (metStatus != T_STATUS.OK)
 			{
 				return T_RESPONSE_STATUS.FAILED_TO_TRANSMIT;
 			}
@@ -445,16 +430,16 @@ namespace FenveZa.CommsServer
 				return Status;
 			}
 
-			if (((Data as object) as ECMPFileOpenMessageResponse) != null)
+			if ((Data as ECMPFileOpenMessageResponse) != null)
 			{
-				ECMPFileOpenMessageResponse response = (ECMPFileOpenMessageResponse)(object)Data;
+				ECMPFileOpenMessageResponse response = (ECMPFileOpenMessageResponse)Data;
 				if (response.OK)
 				{
 					ECMPFileCloseMessageRequest close = new ECMPFileCloseMessageRequest();
 					close.FileHandle = response.FileHandle;
 
-					metStatus1 = mEngine.Transmit(address, close);
-                    if (metStatus1 != T_STATUS.OK)
+					metStatus = mEngine.Transmit(address, close);
+                    if (metStatus != T_STATUS.OK)
 					{
 						return T_RESPONSE_STATUS.FAILED_TO_TRANSMIT;
 					}
@@ -464,9 +449,9 @@ namespace FenveZa.CommsServer
 						return Status;
 					}
 
-                    if (((Data as object) as ECMPFileCloseMessageResponse) != null)
+                    if ((Data as ECMPFileCloseMessageResponse) != null)
 					{
-						ECMPFileCloseMessageResponse closeResponse = (ECMPFileCloseMessageResponse)(object)Data;
+						ECMPFileCloseMessageResponse closeResponse = (ECMPFileCloseMessageResponse)Data;
 						fileStatus = closeResponse.Status;
 						if (!closeResponse.OK)
 						{
@@ -523,10 +508,10 @@ namespace FenveZa.CommsServer
                 //we want to try and get some information about the target, to define the largest buffer size that we can use
 
                 //build up the request
-                ECMPInfoMessageRequest request1 = new ECMPInfoMessageRequest();
+                ECMPInfoMessageRequest infoRequest = new ECMPInfoMessageRequest();
 
                 //Transmit the command.
-                T_STATUS status = mEngine.Transmit(address, request1);
+                T_STATUS status = mEngine.Transmit(address, infoRequest);
                 if (status != T_STATUS.OK)
                 {
                     return T_RESPONSE_STATUS.FAILED_TO_TRANSMIT;
@@ -554,8 +539,8 @@ namespace FenveZa.CommsServer
             maxTransmitBufferSizeBytes = GetMaxTransmitBufferSizeForCurrentRequest(address, ECMPFileWriteMessageRequest.RequestLength, maxTransmitBufferSizeBytes);
 
             //engine obtains handle, prepare FileOpen request. Send it and await response.
-            ECMPFileOpenMessageRequest FileClose = ECMPFileOpenMessageRequest.CreateFileWriteMessage(fileName);
-            T_STATUS metStatus = mEngine.Transmit(address, FileClose);
+            ECMPFileOpenMessageRequest fileOpen = ECMPFileOpenMessageRequest.CreateFileWriteMessage(fileName);
+            T_STATUS metStatus = mEngine.Transmit(address, fileOpen);
             if (metStatus != T_STATUS.OK)
             {
                 return T_RESPONSE_STATUS.FAILED_TO_TRANSMIT;
@@ -686,8 +671,8 @@ namespace FenveZa.CommsServer
 			T_RESPONSE_STATUS Status = T_RESPONSE_STATUS.FAILED_TO_TRANSMIT;
 
 			//engine obtains handle, prepare FileDelete request. Send it and await response.
-			ECMPFileOpenMessageRequest FileClose = ECMPFileOpenMessageRequest.CreateFileWriteMessage(FileName);
-			T_STATUS metStatus = mEngine.Transmit(Address, FileClose);
+			ECMPFileOpenMessageRequest fileOpen = ECMPFileOpenMessageRequest.CreateFileWriteMessage(FileName);
+			T_STATUS metStatus = mEngine.Transmit(Address, fileOpen);
 			if (metStatus != T_STATUS.OK)
 			{
 				return T_RESPONSE_STATUS.FAILED_TO_TRANSMIT;
@@ -698,9 +683,9 @@ namespace FenveZa.CommsServer
 				return Status;
 			}
 
-			if (((Data as object) as ECMPFileOpenMessageResponse) != null)
+			if ((Data as ECMPFileOpenMessageResponse) != null)
 			{
-				ECMPFileOpenMessageResponse response = (ECMPFileOpenMessageResponse)(object)Data;
+				ECMPFileOpenMessageResponse response = (ECMPFileOpenMessageResponse)Data;
 				if (response.OK)
 				{
 					ECMPFileDeleteMessageRequest delete = ECMPFileDeleteMessageRequest.CreateFileDelete(response.FileHandle);
@@ -715,9 +700,9 @@ namespace FenveZa.CommsServer
 						return Status;
 					}
 
-					if (((Data as object) as ECMPFileDeleteMessageResponse) != null)
+					if ((Data as ECMPFileDeleteMessageResponse) != null)
 					{
-						ECMPFileDeleteMessageResponse deleteResponse = (ECMPFileDeleteMessageResponse)(object)Data;
+						ECMPFileDeleteMessageResponse deleteResponse = (ECMPFileDeleteMessageResponse)Data;
 						if (deleteResponse.OK)
 						{
 							return T_RESPONSE_STATUS.OK;
@@ -775,9 +760,9 @@ namespace FenveZa.CommsServer
 				return Status;
 			}
 
-			if (((Data as object) as ECMPFileOpenMessageResponse) != null)
+			if ((Data as ECMPFileOpenMessageResponse) != null)
 			{
-				ECMPFileOpenMessageResponse resp = (ECMPFileOpenMessageResponse)(object)Data;
+				ECMPFileOpenMessageResponse resp = (ECMPFileOpenMessageResponse)Data;
 				if (resp.OK)
 				{
 					//now issue list commansd	
@@ -795,11 +780,11 @@ namespace FenveZa.CommsServer
 						return Status;
 					}
 
-					if (((Data as object) as ECMPFileListMessageResponse) != null)
+					if ((Data as ECMPFileListMessageResponse) != null)
 					{
 						bool bMore;
 
-						ECMPFileListMessageResponse listResponse = (ECMPFileListMessageResponse)(object)Data;
+						ECMPFileListMessageResponse listResponse = (ECMPFileListMessageResponse)Data;
 						response.Status = listResponse.Status;
 						if (listResponse.OK)
 						{
@@ -829,9 +814,9 @@ namespace FenveZa.CommsServer
 									return Status;
 								}
 
-								if (((Data as object) as ECMPFileListMessageResponse) != null)
+								if ((Data as ECMPFileListMessageResponse) != null)
 								{
-									listResponse = (ECMPFileListMessageResponse)(object)Data;
+									listResponse = (ECMPFileListMessageResponse)Data;
 									bMore = listResponse.Status == T_FILE_STATUS.OK_MORE_DATA;
 									if (listResponse.OK)
 									{
@@ -859,9 +844,9 @@ namespace FenveZa.CommsServer
 							return T_RESPONSE_STATUS.RESPONSE_TIMED_OUT;
 						}
 
-						if (((Data as object) as ECMPFileCloseMessageResponse) != null)
+						if ((Data as ECMPFileCloseMessageResponse) != null)
 						{
-							ECMPFileCloseMessageResponse closeResponse = (ECMPFileCloseMessageResponse)(object)Data;
+							ECMPFileCloseMessageResponse closeResponse = (ECMPFileCloseMessageResponse)Data;
 							// A close error overwrites the status only when no earlier error is
 							// recorded.
 							if (!closeResponse.OK && response.Status == T_FILE_STATUS.OK)
@@ -949,14 +934,6 @@ namespace FenveZa.CommsServer
 				T_RESPONSE_STATUS Status;
 				if (!mPortCommand.GetCommand(out Command, out Data, out Status))
 				{
-                    // This text is built but never used or returned.
-                    StringBuilder cmd = new StringBuilder();
-                    cmd.AppendFormat("Tunnelled Request (CS) : GetCommand failed {0} ", Status);
-                    if (tunnelRequest.Bytes != null && tunnelRequest.Bytes.Length >= 8)
-                    {
-                        for (int i = 0; i < 8; i++)
-                            cmd.Append(tunnelRequest.Bytes[i].ToString("X2")).Append(" ");
-                    }
                     return Status;
 				}
 
@@ -986,7 +963,7 @@ namespace FenveZa.CommsServer
 			// Joins the reply fragments in the order they arrived. The int total limits the result
 			// to int.MaxValue bytes.
 			Count = 0;
-			int count = 0;
+			int index = 0;
 			for (int i = 0; i < data.Count; i++)
 			{
 				Count += data[i].Length;
@@ -996,8 +973,8 @@ namespace FenveZa.CommsServer
 			{
 				for (int j = 0; j < item.Length; j++)
 				{
-					tunnelled[count] = item[j];
-					count++;
+					tunnelled[index] = item[j];
+					index++;
 				}
 			}
 			data.Clear();
@@ -1090,16 +1067,14 @@ namespace FenveZa.CommsServer
 			{
 				FileIsWriteOnlyCheckMessageRequest fi = Request as FileIsWriteOnlyCheckMessageRequest;
                 FileIsWriteOnlyCheckMessageResponse response;
-				T_RESPONSE_STATUS status = FileIsWriteOnly(Address, fi, out response);
-                TheResponseStatus = status;
+                TheResponseStatus = FileIsWriteOnly(Address, fi, out response);
                 TheResponse = response;
 			}
 			else if (Request is TunnelFrameRequest)
 			{
 				TunnelFrameRequest tunnel = Request as TunnelFrameRequest;
 				TunnelFrameResponse response = null;
-				T_RESPONSE_STATUS status = TunnelFrame(Address, tunnel, out response);
-				TheResponseStatus = status;
+				TheResponseStatus = TunnelFrame(Address, tunnel, out response);
 				TheResponse = response;
 			}
 			else if (Request is FileWriteBytesMessageRequest)
@@ -1209,8 +1184,7 @@ namespace FenveZa.CommsServer
 			{
 				FileDeleteMessageRequest file = Request as FileDeleteMessageRequest;
 				T_RESPONSE_STATUS ActualResponseStatus = DeleteFile(Address, file.TargetFileName, out fileStatus);
-				FileDeleteMessageResponse response = null;
-				response = new FileDeleteMessageResponse(file);
+				FileDeleteMessageResponse response = new FileDeleteMessageResponse(file);
 				response.TargetFileName = file.TargetFileName;
 				response.Status = fileStatus;
 				TheResponse = response;
@@ -1250,76 +1224,76 @@ namespace FenveZa.CommsServer
 			else if(Request is ECMPIdentifyRequest)
 			{
 				TheMessage = new ECMPIdentifyMessageRequest();
-				((ECMPIdentifyMessageRequest)(object)TheMessage).Request =
-					(ECMPIdentifyRequest)(object)Request;
+				((ECMPIdentifyMessageRequest)TheMessage).Request =
+					(ECMPIdentifyRequest)Request;
 			}
 			else if (Request is ECMPGetNextObjectsRequest)
 			{
 				TheMessage = new ECMPGetNextObjectsMessageRequest();
-				((ECMPGetNextObjectsMessageRequest)(object)TheMessage).Request =
-					(ECMPGetNextObjectsRequest)(object)Request;
+				((ECMPGetNextObjectsMessageRequest)TheMessage).Request =
+					(ECMPGetNextObjectsRequest)Request;
 			}
 			else if (Request is ECMPObjectInfoRequest)
 			{
 				TheMessage = new ECMPObjectInfoMessageRequest();
-				((ECMPObjectInfoMessageRequest)(object)TheMessage).Request =
-					(ECMPObjectInfoRequest)(object)Request;
+				((ECMPObjectInfoMessageRequest)TheMessage).Request =
+					(ECMPObjectInfoRequest)Request;
 			}
 			else if (Request is ECMPReadRequest)
 			{
 				TheMessage = new ECMPReadMessageRequest();
-				((ECMPReadMessageRequest)(object)TheMessage).Request =
-					(ECMPReadRequest)(object)Request;
+				((ECMPReadMessageRequest)TheMessage).Request =
+					(ECMPReadRequest)Request;
 			}
 			else if (Request is ECMPReadWithTypeRequest)
 			{
 				TheMessage = new ECMPReadWithTypeMessageRequest();
-				((ECMPReadWithTypeMessageRequest)(object)TheMessage).Request =
-					(ECMPReadWithTypeRequest)(object)Request;
+				((ECMPReadWithTypeMessageRequest)TheMessage).Request =
+					(ECMPReadWithTypeRequest)Request;
 			}
 			else if (Request is ECMPResetRequest)
 			{
-				TheMessage = new ECMPResetMessageRequest((ECMPResetRequest)(object)Request);
+				TheMessage = new ECMPResetMessageRequest((ECMPResetRequest)Request);
 			}
 			else if (Request is ECMPWriteRequest)
 			{
 				TheMessage = new ECMPWriteMessageRequest();
-				((ECMPWriteMessageRequest)(object)TheMessage).Request =
-					(ECMPWriteRequest)(object)Request;
+				((ECMPWriteMessageRequest)TheMessage).Request =
+					(ECMPWriteRequest)Request;
 			}
 			else if (Request is ECMPSyncInfoRequest)
 			{
 				TheMessage = new ECMPSyncInfoMessageRequest();
-				((ECMPSyncInfoMessageRequest)(object)TheMessage).Request =
-					(ECMPSyncInfoRequest)(object)Request;
+				((ECMPSyncInfoMessageRequest)TheMessage).Request =
+					(ECMPSyncInfoRequest)Request;
 			}
 			else if (Request is ECMPCyclicLinkRequestBase)
 			{
 				TheMessage = new ECMPCyclicLinkMessageRequest();
-				((ECMPCyclicLinkMessageRequest)(object)TheMessage).Request =
-					(ECMPCyclicLinkRequestBase)(object)Request;
+				((ECMPCyclicLinkMessageRequest)TheMessage).Request =
+					(ECMPCyclicLinkRequestBase)Request;
 			}
 			else if (Request is ECMPDiagnosticRequest)
 			{
 				TheMessage = new ECMPDiagnosticMessageRequest();
-				((ECMPDiagnosticMessageRequest)(object)TheMessage).Request =
-					(ECMPDiagnosticRequest)(object)Request;
+				((ECMPDiagnosticMessageRequest)TheMessage).Request =
+					(ECMPDiagnosticRequest)Request;
 			}
 			else if (Request is ECMPProgramStatusRequest)
 			{
 				TheMessage = new ECMPProgramStatusMessageRequest();
-				((ECMPProgramStatusMessageRequest)(object)TheMessage).Request =
-					(ECMPProgramStatusRequest)(object)Request;
+				((ECMPProgramStatusMessageRequest)TheMessage).Request =
+					(ECMPProgramStatusRequest)Request;
 			}
 			else if (Request is ECMPProgramControlRequest)
 			{
 				TheMessage = new ECMPProgramControlMessageRequest();
-				((ECMPProgramControlMessageRequest)(object)TheMessage).Request =
-					(ECMPProgramControlRequest)(object)Request;
+				((ECMPProgramControlMessageRequest)TheMessage).Request =
+					(ECMPProgramControlRequest)Request;
 			}
             else if (Request is ECMPInterrogateRequest)
             {
-                TheMessage = new ECMPInterrogateMessageRequest((ECMPInterrogateRequest)(object)Request);
+                TheMessage = new ECMPInterrogateMessageRequest((ECMPInterrogateRequest)Request);
             }
 			return TheMessage;
 		}
@@ -1524,7 +1498,7 @@ namespace FenveZa.CommsServer
 				{
 					//Nothing to do, response set in call above.
 				}
-				else if (Request != null)
+				else
 				{
 					ECMPMessageRequestBase TheMessage = ConstructMessage(Request);
 
@@ -1563,6 +1537,12 @@ namespace FenveZa.CommsServer
 			return bOK;
 		}
 
+		/// <summary>
+		/// This is done on a thread, so a command can be transmitted, while
+		/// waiting for a reply.  Waiting cannot be done on the user interface
+		/// thread without the risk of the command layer messages not being
+		/// sent to the underlying engine.
+		/// </summary>
 		private void mWorker_DoWork(
 			object sender,
 			System.ComponentModel.DoWorkEventArgs e)
@@ -1597,23 +1577,23 @@ namespace FenveZa.CommsServer
 					else if (_currentRequest is StartMessage)
 					{
 						//need to return a handle
-						int iHandle = 0;
-						int iMutex = 0;
+						int notificationMessageId = 0;
+						int windowHandle = 0;
 
                         //If the protocol is RTU, pass it the port and baud rate, otherwise leave them blank
 						mEngine = new ECMPTxRxLayer();
 						// The form handler must be set before a start message is processed. It
-						// supplies the handle and mutex the engine needs.
-						mWindow.SetEngine(mEngine, out iHandle, out iMutex);
+						// supplies the notification message id and window handle the engine needs.
+						mWindow.SetEngine(mEngine, out notificationMessageId, out windowHandle);
 						StartMessage sm = _currentRequest as StartMessage;
 						T_STATUS status = T_STATUS.OK;
 						if (sm.Protocol.Value == Protocol.T_PROTOCOL.ETHERNET)
 						{
-							status = mEngine.StartEthernet((int)iMutex, iHandle);
+							status = mEngine.StartEthernet(windowHandle, notificationMessageId);
 						}
 						else
 						{
-							status = mEngine.StartRTU((int)iMutex, iHandle,
+							status = mEngine.StartRTU(windowHandle, notificationMessageId,
 								sm.Protocol.ComPort,
 								sm.Protocol.BaudRate);
 						}

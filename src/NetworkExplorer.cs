@@ -18,17 +18,17 @@ namespace FenveZa.CommsServer
         private const string SMEthernetName = "SM-Ethernet";
 
         /// <summary>
-        /// Handles the NodeDiscoveredHandlerArgs event
+        /// Handles the NodeDiscovered event
         /// </summary>
         public delegate void NodeDiscoveredHandler(object sender, NodeDiscoveredEventArgs Args);
 
         /// <summary>
-        /// Handles the LookingForNodeHandler event
+        /// Handles the LookingForNode event
         /// </summary>
         public delegate void LookingForNodeHandler(object sender, LookingForNodeEventArgs Args);
 
         /// <summary>
-        /// Handles the NodeDiscoveryEventHandler event
+        /// Handles the NodeDiscoveryComplete event
         /// </summary>
         public delegate void NodeDiscoveryCompleteHandler(object sender);
 

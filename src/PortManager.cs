@@ -279,12 +279,10 @@ namespace FenveZa.CommsServer
     public static DataLoop LoopForProtocol(Protocol TheProtocol, out T_STATUS Status)
     {
       Port ThePort = null;
-      Status = T_STATUS.OK;
       DataLoop TheLoop = null;
-      Status = T_STATUS.FAILED_TO_REGISTER;
       // ForProtocol takes the list lock itself, and the loop is then taken under that same lock,
       // which ReleaseLoop also holds while it counts down and disposes a loop.
-      ThePort = ForProtocol(TheProtocol, out Status);//At this stage CommManager must be unlocked to avoid deadlock
+      ThePort = ForProtocol(TheProtocol, out Status);
       if (Status == T_STATUS.OK)
       {
         lock (mPorts)

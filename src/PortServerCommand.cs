@@ -88,22 +88,22 @@ namespace FenveZa.CommsServer
 
       if (Command == T_COMMAND.MESSAGE)
       {
-        Status = global::FenveZa.CommsServer.T_RESPONSE_STATUS.OK;
+        Status = T_RESPONSE_STATUS.OK;
         return true;
       }
       else if (Command == T_COMMAND.FAILED_TO_TRANSMIT)
       {
-        Status = global::FenveZa.CommsServer.T_RESPONSE_STATUS.FAILED_TO_TRANSMIT;
+        Status = T_RESPONSE_STATUS.FAILED_TO_TRANSMIT;
         return false;
       }
       else if (Command == T_COMMAND.CORRUPT)
       {
-        Status = global::FenveZa.CommsServer.T_RESPONSE_STATUS.FAILED_UNEXPECTED_RESPONSE;
+        Status = T_RESPONSE_STATUS.FAILED_UNEXPECTED_RESPONSE;
         return false;
       }
       else
       {
-        Status = global::FenveZa.CommsServer.T_RESPONSE_STATUS.RESPONSE_TIMED_OUT;
+        Status = T_RESPONSE_STATUS.RESPONSE_TIMED_OUT;
         return false;
       }
 

@@ -662,8 +662,7 @@ namespace FenveZa.CommsServer
         /// </summary>
         public static void ToBigEndianBytesSINGLE(byte[] Frame, ref int From, float Value)
         {
-            byte[] Bytes;
-            Bytes = BitConverter.GetBytes(Value);
+            byte[] Bytes = BitConverter.GetBytes(Value);
             if (BitConverter.IsLittleEndian)
             {
                 Array.Reverse(Bytes);
@@ -696,8 +695,7 @@ namespace FenveZa.CommsServer
 
         public static void ToBigEndianBytesDOUBLE(byte[] Frame, ref int From, double Value)
         {
-            byte[] Bytes;
-            Bytes = BitConverter.GetBytes(Value);
+            byte[] Bytes = BitConverter.GetBytes(Value);
             if (BitConverter.IsLittleEndian)
             {
                 Array.Reverse(Bytes);
@@ -754,8 +752,7 @@ namespace FenveZa.CommsServer
         public static void ToBigEndianBytesSTRING(byte[] Frame, ref int From, string Value)
         {
             ToBigEndianBytesUINT16(Frame, ref From, (ushort)Value.Length);
-            char[] Chars = Value.ToCharArray();
-            foreach (char Char in Chars)
+            foreach (char Char in Value)
             {
                 Frame[From] = (byte)Char;
                 From += 1;
@@ -779,14 +776,14 @@ namespace FenveZa.CommsServer
         /// </summary>
         public static int SwapByteOrder(int value)
         {
-            return (int)(((SwapByteOrder((short)(value)) & 0xffff) << 16) |
-                        (SwapByteOrder((short)(value >> 16)) & 0xffff));
+            return ((SwapByteOrder((short)(value)) & 0xffff) << 16) |
+                        (SwapByteOrder((short)(value >> 16)) & 0xffff);
         }
         public static uint SwapByteOrder(uint value)
         {
             uint lowerhalf = SwapByteOrder((ushort)(value & 0xffff));
             uint upperhalf = SwapByteOrder((ushort)((value >> 16) & 0xffff));
-            return (uint)((lowerhalf << 16) | upperhalf);
+            return (lowerhalf << 16) | upperhalf;
         }
         /// <summary>
         /// The 0xffffffffL masks keep a negative swapped half from sign-extending across the other
@@ -794,14 +791,14 @@ namespace FenveZa.CommsServer
         /// </summary>
         public static long SwapByteOrder(long value)
         {
-            return (long)(((SwapByteOrder((int)(value)) & 0xffffffffL) << 32) |
-                        (SwapByteOrder((int)(value >> 32)) & 0xffffffffL));
+            return ((SwapByteOrder((int)(value)) & 0xffffffffL) << 32) |
+                        (SwapByteOrder((int)(value >> 32)) & 0xffffffffL);
         }
         public static ulong SwapByteOrder(ulong value)
         {
             ulong lowerhalf = SwapByteOrder((uint)(value & 0xffffffff));
             ulong upperhalf = SwapByteOrder((uint)((value >> 32) & 0xffffffff));
-            return (ulong)((lowerhalf << 32) | upperhalf);
+            return (lowerhalf << 32) | upperhalf;
         }
         #endregion
         #region Time64 methods
@@ -953,11 +950,11 @@ namespace FenveZa.CommsServer.Internal
                 return -1;
             }
             int L = 0;
-            foreach (KeyValuePair<string, byte[]> Match in this)
+            foreach (KeyValuePair<string, byte[]> entry in this)
             {
-                if (Match.Key == name)
+                if (entry.Key == name)
                 { break; }
-                L += Match.Value.Length;
+                L += entry.Value.Length;
             }
             return L;
         }
@@ -988,10 +985,6 @@ namespace FenveZa.CommsServer.Internal
             if (requiredPadding > 0)
             {
                 padding = new byte[requiredPadding];
-                for (int k = 0; k < requiredPadding; k++)
-                {
-                    padding[k] = 0;
-                }
                 // The padding goes in under a generated key, so it lands after every earlier
                 // buffer and counts in Length and Bytes.
                 this.Add(padding);

@@ -1,7 +1,6 @@
     using System.Collections.Generic;
     using System.Net.NetworkInformation;
     using System.Windows.Forms;
-    using FenveZa.CommsServer;
     using FenveZa.CommsServer.Utils;
 
 namespace FenveZa.CommsServer

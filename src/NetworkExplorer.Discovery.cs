@@ -21,7 +21,7 @@ namespace FenveZa.CommsServer
 
         private static readonly object _lockObject = new object();                      // The lock object
 
-        private AsyncOperation _asynOperation;                                          // For launching async callbacks
+        private AsyncOperation _asyncOperation;                                          // For launching async callbacks
         private bool _runCommanded;                                                     // Flag to tell the code to run
         private bool _stopAsyncCommanded;                                               // A special case Stop Async command
         private bool _isRunning;                                                        // Is status for if the code is running or not (true for running)
@@ -43,7 +43,7 @@ namespace FenveZa.CommsServer
         {
             // Captures the synchronisation context of the constructing thread, so every event
             // posted through it runs on that thread and not on the worker.
-            _asynOperation = AsyncOperationManager.CreateOperation(null);
+            _asyncOperation = AsyncOperationManager.CreateOperation(null);
             lock (_lockObject)
             {
                 // Only the first instance creates the message-loop thread and comms user; later
@@ -79,7 +79,7 @@ namespace FenveZa.CommsServer
         }
         #endregion
 
-        #region IDispose
+        #region IDisposable
 
         /// <summary>
         /// Disposes of this explorer instance.
@@ -216,7 +216,7 @@ namespace FenveZa.CommsServer
             // Go raise no completion event.
             if (_runCommanded || _stopAsyncCommanded)                                   // If still true then its "finished"
             {
-                _asynOperation.Post(delegate
+                _asyncOperation.Post(delegate
                 {
                     NodeDiscoveryCompleteHandler handler = NodeDiscoveryComplete;
                     if (handler != null) handler(this);
@@ -233,7 +233,7 @@ namespace FenveZa.CommsServer
         {
             if (_runCommanded)
             {
-                _asynOperation.Post(delegate
+                _asyncOperation.Post(delegate
                 {
                     LookingForNodeHandler handler = LookingForNode;
                     if (handler != null) handler(this, new LookingForNodeEventArgs(protocol, address));
@@ -246,7 +246,7 @@ namespace FenveZa.CommsServer
             if (_runCommanded)
             {
                 AddNode(node);
-                _asynOperation.Post(delegate
+                _asyncOperation.Post(delegate
                 {
                     NodeDiscoveredHandler handler = NodeDiscovered;
                     if (handler != null) handler(this, new NodeDiscoveredEventArgs(node));
@@ -258,7 +258,7 @@ namespace FenveZa.CommsServer
         {
             if (_runCommanded)
             {
-                _asynOperation.Post(delegate
+                _asyncOperation.Post(delegate
                 {
                     LookingOnNetworkHandler handler = LookingOnNetwork;
                     if (handler != null) handler(this, new LookingOnNetworkEventArgs(networkInterface));
@@ -286,10 +286,10 @@ namespace FenveZa.CommsServer
                     throw new CommsServerException(String.Format("Failed to get comms parameters: {0}", retCode));
                 }
                 protocol = Parameters.Protocol;
-                if (Parameters.Protocol != enmKnProtocols.KNPROT_ETHERNET_V4 || protocol == null)
+                if (Parameters.Protocol != enmKnProtocols.KNPROT_ETHERNET_V4)
                 {
                     Parameters.Protocol = enmKnProtocols.KNPROT_ETHERNET_V4;            // this protcol
-                    retCode = comms.SetParameters(ref Parameters);
+                    comms.SetParameters(ref Parameters);
                 }
                 Protocol theProtocol = Protocol.EthernetProtocol();                     // define the protocol
                 T_STATUS status = _commsUser.Go(theProtocol);                           // start us up
@@ -330,9 +330,9 @@ namespace FenveZa.CommsServer
                             }
                             // The adapter is passed as colon-separated hex, as built by
                             // GetFormattedPhysicalAddressString.
-                            enmExplorerStatus Found = explorer.ExploreNetwork(FormattedAdapterAddress,
+                            enmExplorerStatus exploreStatus = explorer.ExploreNetwork(FormattedAdapterAddress,
                                                                               false, true, false, false, "");
-                            switch (Found)
+                            switch (exploreStatus)
                             {
                                 case enmExplorerStatus.CT_EXPL_OK:
                                     bool stopped = false;
@@ -354,7 +354,7 @@ namespace FenveZa.CommsServer
                                         if (node != null)
                                         {
                                             var node2 = node as INode2;
-                                            if (node2 != null && useExplorerOptions != false)
+                                            if (node2 != null && useExplorerOptions)
                                             {
                                                 // Only the node types accepted by IsECMPNode are
                                                 // identified. Other typed nodes are skipped.
@@ -470,7 +470,7 @@ namespace FenveZa.CommsServer
                                     // Get all the unconfigured nodes
                                     if (useExplorerOptions)
                                     {
-                                        var firstAdapter = new NetworkInterfaceData(thisAdapter);
+                                        var adapterData = new NetworkInterfaceData(thisAdapter);
                                         foreach (CTCOMMSSERVERLib.IUnconfiguredNode possibleUnconfigured in ((IUnconfiguredNodes)explorer.UnconfiguredNodes))
                                         {
                                             // Unconfigured nodes named SM-Ethernet are never
@@ -481,13 +481,13 @@ namespace FenveZa.CommsServer
                                                 // Only a node with a parseable IP on this adapter's
                                                 // subnet is probed. Any other node is listed as
                                                 // unconfigured straight away.
-                                                bool isOnFirstAdapter =
+                                                bool isOnAdapterSubnet =
                                                     IPAddress.TryParse(possibleUnconfigured.IPAddress, out Address) &&
-                                                    firstAdapter.IsOnSameSubnet(Address);
-                                                if (!isOnFirstAdapter)
+                                                    adapterData.IsOnSameSubnet(Address);
+                                                if (!isOnAdapterSubnet)
                                                 {
                                                     lock (_unconfiguredNodes)
-                                                        _unconfiguredNodes.Add(new DiscoveredUnconfiguredNode(possibleUnconfigured, firstAdapter.IpAddress));
+                                                        _unconfiguredNodes.Add(new DiscoveredUnconfiguredNode(possibleUnconfigured, adapterData.IpAddress));
                                                 }
                                                 else
                                                 {
@@ -551,7 +551,7 @@ namespace FenveZa.CommsServer
                                                     if (!found)
                                                     {
                                                         lock (_unconfiguredNodes)
-                                                            _unconfiguredNodes.Add(new DiscoveredUnconfiguredNode(possibleUnconfigured, firstAdapter.IpAddress));
+                                                            _unconfiguredNodes.Add(new DiscoveredUnconfiguredNode(possibleUnconfigured, adapterData.IpAddress));
                                                     }
                                                 }
                                             }
@@ -578,13 +578,13 @@ namespace FenveZa.CommsServer
                 // forced is reverted.
                 _commsUser.Stop();
                 // Reset the comms
-                // Restore the status to pre technique
+                // Restore the protocol that was set before this sweep
                 if (protocol != null)
                 {
-                    if (protocol != enmKnProtocols.KNPROT_ETHERNET_V4 || protocol == null)
+                    if (protocol != enmKnProtocols.KNPROT_ETHERNET_V4)
                     {
                         Parameters.Protocol = protocol.Value; // Was what it was
-                        enmKnReturnCodes retCode = comms.SetParameters(ref Parameters);
+                        comms.SetParameters(ref Parameters);
                     }
                 }
 
@@ -623,7 +623,6 @@ namespace FenveZa.CommsServer
                 }
                 else
                 {
-                    ComPortsToCheckOut = new List<COMPort>();
                     // With no explicit ports, every port found on the PC is searched.
                     List<ComPortInformation> Ports = ComPortHelper.GetPorts();
                     foreach (ComPortInformation Candidate in Ports)
@@ -639,7 +638,7 @@ namespace FenveZa.CommsServer
         private int GetMinRTUNode()
         {
             // The lower node address defaults to 1 unless a positive FromRTUNode is given.
-            int MinRTU = 1;
+            int MinRTU = CommsAddress.MinRtuAddress;
             if (_arguments.RTUArguments != null)
             {
                 if (_arguments.RTUArguments.FromRTUNode > 0)
@@ -647,9 +646,9 @@ namespace FenveZa.CommsServer
                     MinRTU = _arguments.RTUArguments.FromRTUNode;
                     // Clamped to 247 and then to ToRTUNode. For example, From 300 and To 10 gives
                     // 247 and then 10.
-                    if (MinRTU > 247)
+                    if (MinRTU > CommsAddress.MaxRtuAddress)
                     {
-                        MinRTU = 247;
+                        MinRTU = CommsAddress.MaxRtuAddress;
                     }
                     if (MinRTU > _arguments.RTUArguments.ToRTUNode)
                     {
@@ -671,9 +670,9 @@ namespace FenveZa.CommsServer
                 {
                     MaxRTU = _arguments.RTUArguments.ToRTUNode;
                     // Capped at 247, the highest RTU node address searched.
-                    if (MaxRTU > 247)
+                    if (MaxRTU > CommsAddress.MaxRtuAddress)
                     {
-                        MaxRTU = 247;
+                        MaxRTU = CommsAddress.MaxRtuAddress;
                     }
                 }
             }
@@ -882,18 +881,18 @@ namespace FenveZa.CommsServer
                 }
                 if (resp.ParameterValues[4].Status == T_PARAMETER_ACCESS_STATUS.OK)
                 {
-                    uint SerialNumber;
+                    uint ipAddressValue;
                     // The IP may arrive as a signed value. The cast keeps the same 32 bits, so
                     // both types swap to the same address.
                     if (resp.ParameterValues[4].Value.DataType == ParameterValue.T_PARAMETER_ACCESS_DATA.INT32_TYPE)
                     {
-                        SerialNumber = (uint)resp.ParameterValues[4].Value.INTData;
+                        ipAddressValue = (uint)resp.ParameterValues[4].Value.INTData;
                     }
                     else
                     {
-                        SerialNumber = resp.ParameterValues[4].Value.UINTData;
+                        ipAddressValue = resp.ParameterValues[4].Value.UINTData;
                     }
-                    IpAddress = new IPAddress(ByteManipulators.SwapByteOrder(SerialNumber)).ToString();
+                    IpAddress = new IPAddress(ByteManipulators.SwapByteOrder(ipAddressValue)).ToString();
                 }
             }
             var cAddr = CommsAddress.CreateIPAddress(IpAddress);
