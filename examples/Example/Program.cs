@@ -14,7 +14,7 @@ namespace Example
     {
         private static int Main()
         {
-            // The host's part: a simulated drive on the stand-in's network.
+            // A simulated drive on the stand-in's network.
             const string driveIp = "127.0.0.2";
             SimulatedNetwork.AddEthernetDrive(driveIp, new SimulatedDrive { SerialNumber = "1000234", DeviceName = "Conveyor" }
                 .SetParameter(1, 21, 500, SimulatedDrive.DataType.Int32, decimalPlaces: 1));

@@ -19,8 +19,8 @@ namespace CTCOMMSSERVERLib
 
     public class CTeCMPClass : CTeCMP
     {
-        private const int WM_RECEIVED = 16;
-        private const int WM_TIMEOUT = 1;
+        private const int WParamFrameReceived = 16;
+        private const int WParamTimeout = 1;
 
         private class User
         {
@@ -76,12 +76,12 @@ namespace CTCOMMSSERVERLib
                     {
                         lock (user)
                             user.Reply = reply;
-                        WindowMessage.Post(user.WindowHandle, user.NotifyMessage, WM_RECEIVED);
+                        WindowMessage.Post(user.WindowHandle, user.NotifyMessage, WParamFrameReceived);
                         return;
                     }
                     Thread.Sleep(TimeoutMs);
                 }
-                WindowMessage.Post(user.WindowHandle, user.NotifyMessage, WM_TIMEOUT);
+                WindowMessage.Post(user.WindowHandle, user.NotifyMessage, WParamTimeout);
             });
             return enmKnReturnCodes.enm_KN_RETURN_OK;
         }

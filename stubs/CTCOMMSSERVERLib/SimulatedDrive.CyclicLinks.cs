@@ -278,9 +278,9 @@ namespace CTCOMMSSERVERLib
             int size;
             switch (scheme)
             {
-                case 0: size = 4; break;                                // standard: menu, parameter
-                case 1: size = 5; break;                                // slot-specific: slot, menu, parameter
-                case 7: size = 6; break;                                // block: menu, parameter, count i16
+                case SchemeStandard: size = 4; break;                                // standard: menu, parameter
+                case SchemeSlotSpecific: size = 5; break;                                // slot-specific: slot, menu, parameter
+                case SchemeBlock: size = 6; break;                                // block: menu, parameter, count i16
                 case 4: size = 1; break;                                // null: count
                 case 8: size = 0; break;                                // block element
                 case 3:                                                 // variable: name length u16, name

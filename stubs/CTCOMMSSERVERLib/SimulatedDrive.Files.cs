@@ -86,11 +86,11 @@ namespace CTCOMMSSERVERLib
             string path = Normalise(request.Text());
             StoredFile file;
             files.TryGetValue(path, out file);
-            bool folder = folders.Contains(path), parent = folders.Contains(Parent(path));
+            bool isFolder = folders.Contains(path), parentExists = folders.Contains(Parent(path));
             sbyte status = FileOk;
             var open = new OpenFile { Mode = mode, Path = path };
             if (mode == ModeInfo)
-                status = file != null || folder ? FileOk : FileNotFound;
+                status = file != null || isFolder ? FileOk : FileNotFound;
             else if (mode == ModeRead)
             {
                 status = file == null ? FileNotFound : file.WriteOnly ? FileWriteOnly : FileOk;
@@ -98,12 +98,12 @@ namespace CTCOMMSSERVERLib
             }
             else if (mode == ModeCreate)
             {
-                status = folder || !parent ? FileNotCreated : FileOk;
+                status = isFolder || !parentExists ? FileNotCreated : FileOk;
                 open.Written = new List<byte>();
             }
             else if (mode == ModeCreateDirectory)
             {
-                status = file != null || !parent ? FileNotCreated : FileOk;
+                status = file != null || !parentExists ? FileNotCreated : FileOk;
                 if (status == FileOk)
                     folders.Add(path);
             }
@@ -275,13 +275,13 @@ namespace CTCOMMSSERVERLib
                 return;
             }
             int count = Math.Min(BufferSizeBytes - 10, tunnelOut.Length - tunnelOutAt);
-            int first = tunnelOutAt == 0 ? TunnelStart : 0;
+            int startFlag = tunnelOutAt == 0 ? TunnelStart : 0;
             byte[] part = tunnelOut.Skip(tunnelOutAt).Take(count).ToArray();
             tunnelOutAt += count;
             bool last = tunnelOutAt == tunnelOut.Length;
             if (last)
                 tunnelOut = null;
-            reply.U8(first | (last ? TunnelEnd : 0)).U16(count).Bytes(part);
+            reply.U8(startFlag | (last ? TunnelEnd : 0)).U16(count).Bytes(part);
         }
 
         private OpenFile Handle(int handle)

@@ -2,7 +2,7 @@
 // It answers each ECMP frame from its own state (identity, a parameter table per slot, option
 // modules); every reply is computed from the request and that state, nothing is canned.
 // Other parts of the drive (files, cyclic links, sync info, diagnostics) live in partial files
-// SimulatedDrive.*.cs: each adds its handler methods and one `case` line in HandlerFor, and reads
+// SimulatedDrive.*.cs: each adds its handler methods and their `case` lines in HandlerFor, and reads
 // requests and writes replies with the Request and Reply helpers below.
 using System;
 using System.Collections.Generic;
@@ -178,7 +178,7 @@ namespace CTCOMMSSERVERLib
             }
         }
 
-        /// <summary>The handler of each message id the drive understands; partial files add one case line each.</summary>
+        /// <summary>The handler of each message id the drive understands; partial files add their case lines.</summary>
         private Action<Request, Reply> HandlerFor(int messageId)
         {
             switch (messageId)

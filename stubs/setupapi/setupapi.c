@@ -34,9 +34,9 @@ typedef struct {
 #define SPDRP_FRIENDLYNAME 12
 #define MAX_SETS 64
 #define MAX_PORTS 256
-#define INVALID_HANDLE ((void *)(long)-1)
+#define INVALID_HANDLE_VALUE ((void *)(long)-1)
 
-static const GUID PortsClass = { 0x4D36E978, 0xE325, 0x11CE, { 0xBF, 0xC1, 0x08, 0x00, 0x2B, 0xE1, 0x03, 0x18 } };
+static const GUID GUID_DEVCLASS_PORTS = { 0x4D36E978, 0xE325, 0x11CE, { 0xBF, 0xC1, 0x08, 0x00, 0x2B, 0xE1, 0x03, 0x18 } };
 static const char *DeviceDescription = "Communications Port";
 
 /* A device information set: the ttyS numbers present when it was built, in ascending order. */
@@ -94,7 +94,7 @@ BOOL SetupDiClassGuidsFromNameA(const char *className, GUID *guids, DWORD guidsS
         return 0;
     }
     if (found)
-        guids[0] = PortsClass;
+        guids[0] = GUID_DEVCLASS_PORTS;
     return 1;
 }
 
@@ -107,7 +107,7 @@ void *SetupDiGetClassDevsA(const GUID *classGuid, const char *enumerator, void *
     (void)flags;                                        /* every port listed is present */
     for (i = 0; i < MAX_SETS; i++) {
         if (__sync_bool_compare_and_swap(&sets[i].used, 0, 1)) {
-            if (classGuid != NULL && memcmp(classGuid, &PortsClass, sizeof(GUID)) == 0)
+            if (classGuid != NULL && memcmp(classGuid, &GUID_DEVCLASS_PORTS, sizeof(GUID)) == 0)
                 list_serial_ports(&sets[i]);
             else
                 sets[i].count = 0;
@@ -115,7 +115,7 @@ void *SetupDiGetClassDevsA(const GUID *classGuid, const char *enumerator, void *
         }
     }
     errno = 8;                                          /* ERROR_NOT_ENOUGH_MEMORY */
-    return INVALID_HANDLE;
+    return INVALID_HANDLE_VALUE;
 }
 
 /* The device at an index of the set; FALSE past the last one. */
@@ -134,7 +134,7 @@ BOOL SetupDiEnumDeviceInfo(void *deviceInfoSet, DWORD memberIndex, SP_DEVINFO_DA
         errno = 259;                                    /* ERROR_NO_MORE_ITEMS */
         return 0;
     }
-    deviceInfoData->ClassGuid = PortsClass;
+    deviceInfoData->ClassGuid = GUID_DEVCLASS_PORTS;
     deviceInfoData->DevInst = memberIndex;
     return 1;
 }
