@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using FenveZa.CommsServer;
 
 namespace FenveZa.CommsServer
 {

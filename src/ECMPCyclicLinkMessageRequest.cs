@@ -15,7 +15,7 @@ namespace FenveZa.CommsServer
         /// Indicates the Message ID of the message.
         /// </summary>
         /// <returns>the Message ID of the message.</returns>
-        public override ECMPMessageRequestBase.T_MESSAGE_ID MessageID()
+        public override T_MESSAGE_ID MessageID()
         {
             // The legacy flag selects both the message id and the byte layout produced by
             // Request.ToBytes, so the two always agree.

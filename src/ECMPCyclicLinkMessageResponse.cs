@@ -285,8 +285,8 @@ namespace FenveZa.CommsServer
                 case T_CYCLIC_LINK_MODE.INFO:
                     {
                         // loads the info values
-                        var numMappings = data[from++];
-                        for (var i = 0; i < numMappings; i++)
+                        var numAttributes = data[from++];
+                        for (var i = 0; i < numAttributes; i++)
                         {
                             var attribute = (T_CYCLIC_LINK_ATTRIBUTE)data[from++];
 

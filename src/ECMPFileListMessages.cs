@@ -69,26 +69,26 @@ namespace FenveZa.CommsServer
         /// </summary>
         public static ECMPFileListMessageResponse CreateFrom(byte[] Frame, int From, int Length)
         {
-            ECMPFileListMessageResponse FileListResponse = new ECMPFileListMessageResponse();
+            ECMPFileListMessageResponse TheResponse = new ECMPFileListMessageResponse();
             int end = Math.Min(From + Length, Frame.Length);
 
-            FileListResponse.Status = (T_FILE_STATUS)(sbyte)Frame[From];
+            TheResponse.Status = (T_FILE_STATUS)(sbyte)Frame[From];
             From++;
 
-            if (!FileListResponse.OK)
+            if (!TheResponse.OK)
             {
-                return FileListResponse;
+                return TheResponse;
             }
 
             if (From + 5 > end)
             {
-                FileListResponse.Status = T_FILE_STATUS.FAIL_CRC;
-                return FileListResponse;
+                TheResponse.Status = T_FILE_STATUS.FAIL_CRC;
+                return TheResponse;
             }
 
             uint Hash;
             ByteManipulators.FromBigEndianBytesUINT32(Frame, ref From, out Hash);
-            FileListResponse.Hash = Hash;
+            TheResponse.Hash = Hash;
             int num_entries = Frame[From];
             From++;
 
@@ -97,7 +97,7 @@ namespace FenveZa.CommsServer
                 // Type byte and 16-bit name length, then the name itself.
                 if (From + 3 > end || From + 3 + (Frame[From + 1] << 8) + Frame[From + 2] > end)
                 {
-                    FileListResponse.Status = T_FILE_STATUS.FAIL_CRC;
+                    TheResponse.Status = T_FILE_STATUS.FAIL_CRC;
                     break;
                 }
 
@@ -107,10 +107,10 @@ namespace FenveZa.CommsServer
                 string Filename;
                 ByteManipulators.FromBigEndianBytesSTRING(Frame, ref From, out Filename);
                 Entry.Filename = Filename;
-                FileListResponse.DirectoryEntries.Add(Entry);
+                TheResponse.DirectoryEntries.Add(Entry);
             }
 
-            return FileListResponse;
+            return TheResponse;
         }
     }
 }

@@ -191,7 +191,7 @@ namespace FenveZa.CommsServer
             // only if the field is cleared some other way.
             if (mTimeouts == null)
             {
-                return 500;
+                return (int)CommunicationsTimeouts.T_TIMEOUT_CONSTANTS.DEFAULT_TIMEOUT;
             }
             else
             {

@@ -15,7 +15,7 @@ namespace FenveZa.CommsServer
         }
 
         // Construct a response from a frame of bytes
-        public static new ECMPReadMessageResponse CreateFrom(byte[] Frame, int From, int Length)
+        public static ECMPReadMessageResponse CreateFrom(byte[] Frame, int From, int Length)
         {
             ECMPReadMessageResponse TheResponse = new ECMPReadMessageResponse();
 

@@ -13,7 +13,7 @@ namespace FenveZa.CommsServer
         }
 
         // Construct a response from a frame of bytes
-        public static new ECMPReadWithTypeMessageResponse CreateFrom(byte[] Frame, int From, int Length)
+        public static ECMPReadWithTypeMessageResponse CreateFrom(byte[] Frame, int From, int Length)
         {
             ECMPReadWithTypeMessageResponse TheResponse = new ECMPReadWithTypeMessageResponse();
 
@@ -31,31 +31,27 @@ namespace FenveZa.CommsServer
                     // param access status
                     int status = (sbyte)Frame[From];
                     From += 1;
-                    ParameterValue param = ParameterValue.CreateValue(Frame, ref From);
-                    ParameterValueAndStatus paramAndStatus = new ParameterValueAndStatus((T_PARAMETER_ACCESS_STATUS)status, param);
+                    ParameterValueAndStatus paramAndStatus = new ParameterValueAndStatus((T_PARAMETER_ACCESS_STATUS)status, ParameterValue.CreateValue(Frame, ref From));
 
-                    // read DataType
-                    int typeInt = (int)Frame[From];
+                    // read decimal places
+                    int decimalPlaces = Frame[From];
                     From += 1;
 
-                    // read dps
-                    int dps = (int)Frame[From];
+                    // read units number
+                    int unitsNumber = Frame[From];
                     From += 1;
 
                     // units string, if needed
                     string units = "";
-                    // A dps of 255 marks that a units string follows; any other dps means no
-                    // string and units stay empty.
-                    if (dps == 255)
+                    // Custom units (255) mark that a units string follows; any other units number
+                    // means no string and units stay empty.
+                    if (unitsNumber == (int)T_PARAMETER_UNITS.CUSTOM)
                     {
                         ByteManipulators.FromBigEndianBytesSTRING(Frame, ref From, out units);
                     }
 
-                    // additional information bundled together
-                    ParameterWithType parameterWithType = new ParameterWithType(paramAndStatus, typeInt, dps, units);
-
-                    // add the single parameter read to the list of read parameters
-                    TheResponse.Response.ParameterValues.Add(parameterWithType);
+                    // additional information bundled together, added to the list of read parameters
+                    TheResponse.Response.ParameterValues.Add(new ParameterWithType(paramAndStatus, decimalPlaces, unitsNumber, units));
                 }
             }
 

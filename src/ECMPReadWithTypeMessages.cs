@@ -17,24 +17,24 @@ namespace FenveZa.CommsServer
             // Throws ApplicationException on mixed schemes; an empty list reports SLOT_SPECIFIC.
             get
             {
-                T_PARAMETER_ADDRESSING_SCHEME? ParamaterScheme = null;
+                T_PARAMETER_ADDRESSING_SCHEME? ParameterScheme = null;
 
                 foreach (ParameterID TheParameter in Parameters)
                 {
-                    if (ParamaterScheme != null)
+                    if (ParameterScheme != null)
                     {
-                        if (ParamaterScheme != TheParameter.AddressingScheme)
+                        if (ParameterScheme != TheParameter.AddressingScheme)
                         {
                             throw new ApplicationException("Mixed addressing schemes for parameter read");
                         }
                     }
                     else
                     {
-                        ParamaterScheme = TheParameter.AddressingScheme;
+                        ParameterScheme = TheParameter.AddressingScheme;
                     }
                 }
 
-                return (ParamaterScheme != null) ? (T_PARAMETER_ADDRESSING_SCHEME)ParamaterScheme : T_PARAMETER_ADDRESSING_SCHEME.SLOT_SPECIFIC;
+                return (ParameterScheme != null) ? (T_PARAMETER_ADDRESSING_SCHEME)ParameterScheme : T_PARAMETER_ADDRESSING_SCHEME.SLOT_SPECIFIC;
             }
         }
 

@@ -13,7 +13,7 @@ namespace FenveZa.CommsServer
         /// Reply body is a reset type byte then a signed status byte; returns null when fewer than
         /// 2 bytes arrive.
         /// </summary>
-        public new static ECMPResetMessageResponse CreateFrom(byte[] Frame, int From, int Length)
+        public static ECMPResetMessageResponse CreateFrom(byte[] Frame, int From, int Length)
         {
             if (Length >= 2)
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using FenveZa.CommsServer;
 
 namespace FenveZa.CommsServer
 {
@@ -130,7 +129,7 @@ namespace FenveZa.CommsServer
 
                     // Data that isn't flagged DATA_FOLLOWS is skipped by its length, so the next
                     // attribute id is read from the right place.
-                    if ((sbyte)attributeStatus != (sbyte)T_SYNC_INFO_STATUS.DATA_FOLLOWS)
+                    if (attributeStatus != T_SYNC_INFO_STATUS.DATA_FOLLOWS)
                     {
                         offset += responseLength;
                         continue;
@@ -243,11 +242,9 @@ namespace FenveZa.CommsServer
                                     ));
                                 }
 
-                                // This local shadows the property, which is why the assignment
-                                // below uses this.
-                                int PTPTime = BitConverter.ToInt32(ResponseData, offset);
+                                int ptpTime = BitConverter.ToInt32(ResponseData, offset);
 
-                                this.PTPTime = (uint)ByteManipulators.SwapByteOrder(PTPTime);
+                                PTPTime = (uint)ByteManipulators.SwapByteOrder(ptpTime);
 
                                 offset += 4;
                             }
@@ -370,7 +367,7 @@ namespace FenveZa.CommsServer
 
                         // Only an OK overall status is downgraded. Any other status from the drive
                         // is kept.
-                        if ((sbyte)OverallStatus == (sbyte)T_SYNC_INFO_OVERALL_STATUS.OK)
+                        if (OverallStatus == T_SYNC_INFO_OVERALL_STATUS.OK)
                         {
                             OverallStatus = T_SYNC_INFO_OVERALL_STATUS.OK_WITH_FAILURES;
                         }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FenveZa.CommsServer;
 using System.Collections.ObjectModel;
 
 namespace FenveZa.CommsServer
@@ -48,17 +47,17 @@ namespace FenveZa.CommsServer
                     attributesToBeSet.Add(T_SYNC_INFO_ATTRIBUTE.ONE_STEP_TWO_STEP);
                 }
 
-                if ((int?)InhibitDriveSync != null)
+                if (InhibitDriveSync != null)
                 {
                     attributesToBeSet.Add(T_SYNC_INFO_ATTRIBUTE.INHIBIT_DRIVE_SYNC);
                 }
 
-                if ((int?)PreferredSyncMaster != null)
+                if (PreferredSyncMaster != null)
                 {
                     attributesToBeSet.Add(T_SYNC_INFO_ATTRIBUTE.PREFERRED_SYNC_MASTER);
                 }
 
-                if ((int?)ClockDomain != null)
+                if (ClockDomain != null)
                 {
                     attributesToBeSet.Add(T_SYNC_INFO_ATTRIBUTE.CLOCK_DOMAIN);
                 }

@@ -19,7 +19,7 @@ namespace FenveZa.CommsServer
         /// <param name="parameter"></param>
         /// <param name="value"></param>
         /// <param name="slot"></param>
-        public ECMPWriteMessageRequest(int menu, int parameter, int value, int slot=0) : this(menu, parameter, value, -1, slot)
+        public ECMPWriteMessageRequest(int menu, int parameter, int value, int slot = ParameterID.DriveOption) : this(menu, parameter, value, -1, slot)
         {
         }
 
@@ -32,7 +32,7 @@ namespace FenveZa.CommsServer
         /// <param name="value"></param>
         /// <param name="dps"></param>
         /// <param name="slot"></param>
-        public ECMPWriteMessageRequest(int menu, int parameter, int value, int dps, int slot = 0) : this()
+        public ECMPWriteMessageRequest(int menu, int parameter, int value, int dps, int slot = ParameterID.DriveOption) : this()
         {
             // Always uses the slot ParameterID constructor, with slot defaulting to 0.
             Request.Parameters.Add(new ParameterIDAndValueAndDPs(new ParameterID(slot, menu, parameter), new ParameterValue() { DataType = ParameterValue.T_PARAMETER_ACCESS_DATA.INT32_TYPE, INTData = value }, dps));
@@ -45,7 +45,7 @@ namespace FenveZa.CommsServer
         /// <param name="parameter"></param>
         /// <param name="value"></param>
         /// <param name="slot"></param>
-        public ECMPWriteMessageRequest(int menu, int parameter, double value, int slot = 0) : this()
+        public ECMPWriteMessageRequest(int menu, int parameter, double value, int slot = ParameterID.DriveOption) : this()
         {
             // Doubles are sent with dps -1, byte 255 on the wire.
             Request.Parameters.Add(new ParameterIDAndValueAndDPs(new ParameterID(slot, menu, parameter), new ParameterValue() { DataType = ParameterValue.T_PARAMETER_ACCESS_DATA.DOUBLE_TYPE, DOUBLEData = value }, -1 ));
@@ -81,8 +81,8 @@ namespace FenveZa.CommsServer
                     From++;
                 }
 
-                ByteManipulators.ToBigEndianBytesINT16(RequestBytes, ref From, (int)(Request.Parameters[i].ParameterID.Menu));
-                ByteManipulators.ToBigEndianBytesINT16(RequestBytes, ref From, (int)(Request.Parameters[i].ParameterID.Parameter));
+                ByteManipulators.ToBigEndianBytesINT16(RequestBytes, ref From, Request.Parameters[i].ParameterID.Menu);
+                ByteManipulators.ToBigEndianBytesINT16(RequestBytes, ref From, Request.Parameters[i].ParameterID.Parameter);
                 RequestBytes[From] = (byte)(Request.Parameters[i].Value.DataType); 
                 From++;
                 // Casting -1 to a byte gives 255.

@@ -15,7 +15,7 @@ namespace FenveZa.CommsServer
         }
 
         // Construct a response from a frame of bytes
-        public static new ECMPWriteMessageResponse CreateFrom(byte[] Frame, int From, int Length)
+        public static ECMPWriteMessageResponse CreateFrom(byte[] Frame, int From, int Length)
         {
             ECMPWriteMessageResponse TheResponse = new ECMPWriteMessageResponse();
 

@@ -92,14 +92,14 @@ namespace FenveZa.CommsServer
                 case T_INFO_TYPE.UNITS:
                 case T_INFO_TYPE.DATA_TYPE:
                     //Add menu and parameter
-                    ByteManipulators.ToBigEndianBytesINT16(bytes, ref num_bytes, (int)Request.Menu);
-                    ByteManipulators.ToBigEndianBytesINT16(bytes, ref num_bytes, (int)Request.Parameter);
+                    ByteManipulators.ToBigEndianBytesINT16(bytes, ref num_bytes, Request.Menu);
+                    ByteManipulators.ToBigEndianBytesINT16(bytes, ref num_bytes, Request.Parameter);
                     break;
                 case T_INFO_TYPE.MIN_IN_MENU:
                 case T_INFO_TYPE.MAX_IN_MENU:
                 case T_INFO_TYPE.MENU_CUSTOMISATION_INFO:
                     //Add menu only
-                    ByteManipulators.ToBigEndianBytesINT16(bytes, ref num_bytes, (int)Request.Menu);
+                    ByteManipulators.ToBigEndianBytesINT16(bytes, ref num_bytes, Request.Menu);
                     // Menu-only info types still send a zero parameter so the frame layout stays
                     // fixed.
                     ByteManipulators.ToBigEndianBytesINT16(bytes, ref num_bytes, 0);
@@ -145,7 +145,7 @@ namespace FenveZa.CommsServer
 
             // The response holds an item count and an overall status, then, only if the count is
             // non-zero, the info type and its value.
-            int num_items = (int)Frame[From];
+            int num_items = Frame[From];
             From++;
 
             // The status goes through sbyte so negative status codes keep their sign; a byte of
@@ -178,7 +178,7 @@ namespace FenveZa.CommsServer
                     case T_INFO_TYPE.FIRST_MENU:
                     case T_INFO_TYPE.LAST_MENU:
                         ByteManipulators.FromBigEndianBytesINT16(Frame, ref From, out int_value);
-                        Response.Response.MenuValue = (int)int_value;
+                        Response.Response.MenuValue = int_value;
                         break;
                     case T_INFO_TYPE.DATA_TYPE:
                         ByteManipulators.FromBigEndianBytesINT8(Frame, ref From, out int_value);
@@ -187,9 +187,9 @@ namespace FenveZa.CommsServer
                     case T_INFO_TYPE.UNITS:
                         // A units id of 0xFF means the units follow as a string. Any other id
                         // carries no text, and ParamUnits stays null.
-                        Response.Response.ParamUnitsId = (int)Frame[From];
+                        Response.Response.ParamUnitsId = Frame[From];
                         From++;
-                        if (Response.Response.ParamUnitsId == 0xFF)
+                        if (Response.Response.ParamUnitsId == (int)T_PARAMETER_UNITS.CUSTOM)
                         {
                             string string_value = "";
                             ByteManipulators.FromBigEndianBytesSTRING(Frame, ref From, out string_value);
@@ -323,18 +323,18 @@ namespace FenveZa.CommsServer
             // stay 0.
             if (response.Response.Category == T_IDENTIFY_CATEGORY.DRIVE)
             {
-                response.Response.ProductType = (int)(frame[from]);
+                response.Response.ProductType = frame[from];
                 from++;
-                response.Response.DriveDerivative = (int)(frame[from]);
+                response.Response.DriveDerivative = frame[from];
                 from++;
             }
 
-            ushort sol_optionid;
-            ByteManipulators.FromBigEndianBytesUINT16(frame, ref from, out sol_optionid);
-            response.Response.OptionID = sol_optionid;
+            ushort optionId;
+            ByteManipulators.FromBigEndianBytesUINT16(frame, ref from, out optionId);
+            response.Response.OptionID = optionId;
 
             //now get number of attributes of data
-            int number_of_attribs = (int)frame[from];
+            int number_of_attribs = frame[from];
             from++;
 
             response.Response.Attributes = new Collection<T_IDENTIFY_ATTRIBUTE>();
@@ -354,7 +354,7 @@ namespace FenveZa.CommsServer
                     ByteManipulators.FromBigEndianBytesINT32(frame, ref from, out primary_colour);
                     ByteManipulators.FromBigEndianBytesINT32(frame, ref from, out secondary_colour);
                     response.Response.PrimaryColour = Color.FromArgb((primary_colour >> 16) & 0xFF, (primary_colour >> 8) & 0xFF, primary_colour & 0xFF);
-                    response.Response.SecondaryColour = Color.FromArgb((secondary_colour >> 16) & 0xFF, (secondary_colour >> 8) & 0xFF, secondary_colour & 0xFF);;
+                    response.Response.SecondaryColour = Color.FromArgb((secondary_colour >> 16) & 0xFF, (secondary_colour >> 8) & 0xFF, secondary_colour & 0xFF);
                     // A text form is stored so that AttributesData stays index-aligned with
                     // Attributes.
                     string_value = string.Format("{0},{1}",response.Response.PrimaryColour, response.Response.SecondaryColour);
@@ -412,9 +412,9 @@ namespace FenveZa.CommsServer
         public ECMPIdentifyRequest(IEnumerable<T_IDENTIFY_ATTRIBUTE> attributes)
         {
             Attributes = new Collection<T_IDENTIFY_ATTRIBUTE>();
-            foreach (T_IDENTIFY_ATTRIBUTE attributte in attributes)
+            foreach (T_IDENTIFY_ATTRIBUTE attribute in attributes)
             {
-                Attributes.Add(attributte);
+                Attributes.Add(attribute);
             }
         }
     }
@@ -490,8 +490,7 @@ namespace FenveZa.CommsServer
         internal override byte[] ToBytes()
         {
             // This message carries no payload.
-            byte[] bytes = new byte[0];
-            return bytes;
+            return new byte[0];
         }
 
         public override T_MESSAGE_ID MessageID()
@@ -562,16 +561,14 @@ namespace FenveZa.CommsServer
         public static ECMPGetNextObjectsMessageRequest CreateMessage(int TheMenu, int TheParameter)
         {
             ECMPGetNextObjectsMessageRequest Request = new ECMPGetNextObjectsMessageRequest();
-            ParameterID Parameter = new ParameterID(TheMenu, TheParameter);
-            Request.Request.ParameterID = Parameter;
+            Request.Request.ParameterID = new ParameterID(TheMenu, TheParameter);
             return Request;
         }
 
         public static ECMPGetNextObjectsMessageRequest CreateMessage(int slot, int TheMenu, int TheParameter)
         {
             ECMPGetNextObjectsMessageRequest Request = new ECMPGetNextObjectsMessageRequest();
-            ParameterID Parameter = new ParameterID(slot, TheMenu, TheParameter);
-            Request.Request.ParameterID = Parameter;
+            Request.Request.ParameterID = new ParameterID(slot, TheMenu, TheParameter);
             return Request;
         }
 
@@ -611,7 +608,7 @@ namespace FenveZa.CommsServer
             // The frame holds the addressing scheme, the item count and the overall status.
             T_PARAMETER_ADDRESSING_SCHEME scheme = (T_PARAMETER_ADDRESSING_SCHEME)(sbyte)Frame[From];
             From++;
-            int num_items = (int)Frame[From];
+            int num_items = Frame[From];
             From++;
             Response.Response.OverallStatus = (T_PARAMETER_ACCESS_STATUS)(sbyte)Frame[From];
             From++;
@@ -620,8 +617,7 @@ namespace FenveZa.CommsServer
             if (num_items > 0)
             {
                 Response.Response.ValueReturned = true;
-                ParameterID p = ParameterID.FromBytes(Frame, ref From, scheme);
-                Response.Response.ParameterID = p;
+                Response.Response.ParameterID = ParameterID.FromBytes(Frame, ref From, scheme);
             }
             else
             {
@@ -875,7 +871,7 @@ namespace FenveZa.CommsServer
             From++;
             UInt16 Handle;
             ByteManipulators.FromBigEndianBytesUINT16(Frame, ref From, out Handle);
-            FileOpenResponse.FileHandle = (int)Handle;
+            FileOpenResponse.FileHandle = Handle;
             
             return FileOpenResponse;
       
@@ -1215,8 +1211,7 @@ namespace FenveZa.CommsServer
                 // all of them are consumed from the frame.
                 for (int i = 0; i < num_attribs; i++)
                 {
-                    FileAttributeValue attrib = FileAttributeValue.FromBytes(Frame, ref From);
-                    FileInfoResponse.Response.FileAttribute = attrib;
+                    FileInfoResponse.Response.FileAttribute = FileAttributeValue.FromBytes(Frame, ref From);
                 }
             }
             

@@ -299,12 +299,12 @@ namespace FenveZa.CommsServer
             responses = new List<SmlSectionResponse>();
 
             // Confirm the SML ID is known
-            var temporary = ValidateSmlHeader(responseBytes);
+            var headerResult = ValidateSmlHeader(responseBytes);
 
-            if (temporary != SmlProcessingResult.Ok)
+            if (headerResult != SmlProcessingResult.Ok)
             {
                 // Terminate processing
-                return temporary;
+                return headerResult;
             }
 
             var responsePosition = SectionCountOffset;
@@ -440,17 +440,17 @@ namespace FenveZa.CommsServer
             // Verify CRC from data, starting at the section start.
             ByteManipulators.FromBigEndianBytesUINT32(data,
                                                       ref idPosition,
-                                                      out var checkSum);
+                                                      out var headerCrc);
 
             // Covers bytes 8 to the end of the array, matching how WriteSml computes the CRC over
             // the section data.
-            var reportedCrc = CRC32.Calculate(data,
+            var calculatedCrc = CRC32.Calculate(data,
                                               SectionCountOffset,
                                               data.Length);
 
             // The setting lets a CRC mismatch pass; ID and version are still checked.
             if (!Settings.GeneralSettings.IsSet(OptionSmlIgnoreCrcMismatch) &&
-                reportedCrc != checkSum)
+                calculatedCrc != headerCrc)
             {
                 return SmlProcessingResult.FailedCrc;
             }

@@ -37,9 +37,9 @@ namespace FenveZa.CommsServer
 
             for (var i = 0; i < count; i++)
             {
-                var request = Requests[i];
-                var address = request.Key;
-                var ecmpRequest = MessageQueue.ConstructMessage(request.Value);
+                var entry = Requests[i];
+                var address = entry.Key;
+                var ecmpRequest = MessageQueue.ConstructMessage(entry.Value);
                 var embeddedBytes = engine.GetEcmpMessage(address, ecmpRequest);
                 // Per-message header: index, index XOR 0x55, two zero bytes, then the embedded
                 // length as a 16-bit big-endian value.

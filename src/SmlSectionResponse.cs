@@ -128,7 +128,7 @@ namespace FenveZa.CommsServer
 
                 // Moves on by the declared size from the end of the 6-byte header, whatever the
                 // ECMP parse consumed.
-                temporaryOffset = (int)responseStartingOffset + embeddedSize;
+                temporaryOffset = responseStartingOffset + embeddedSize;
             }
 
             return sml;

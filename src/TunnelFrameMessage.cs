@@ -62,14 +62,13 @@ namespace FenveZa.CommsServer
         /// </summary>
         public static ECMPTunnelFrameMessageRequest CreateTunnelFrameRequest(byte[] tunnelledData, bool startOfFrame, bool endOfFrame, bool checkOutput)
         {
-            var r = new ECMPTunnelFrameMessageRequest
+            return new ECMPTunnelFrameMessageRequest
             {
                 StartOfFrame = startOfFrame,
                 EndOfFrame = endOfFrame,
                 CheckOutput = checkOutput,
                 EmbeddedData = tunnelledData
             };
-            return r;
         }
 
         public override T_MESSAGE_ID MessageID()
@@ -156,13 +155,13 @@ namespace FenveZa.CommsServer
         {
             var r = new ECMPTunnelFrameMessageResponse();
             var tunnelControl = frame[fromIndex];
-            r.Error = ((tunnelControl & 0x80) == 0x80);
-            r.StartOfFrame = ((tunnelControl & 0x01) == 0x01);
-            r.EndOfFrame = ((tunnelControl & 0x02) == 0x02);
-            r.MoreData = (r.EndOfFrame == false);
+            r.Error = (tunnelControl & (int)TunnelledMessageControlBits.Error) != 0;
+            r.StartOfFrame = (tunnelControl & (int)TunnelledMessageControlBits.StartOfFrame) != 0;
+            r.EndOfFrame = (tunnelControl & (int)TunnelledMessageControlBits.EndOfFrame) != 0;
+            r.MoreData = !r.EndOfFrame;
 
             // An error frame is treated as a final frame, whatever the other bits say.
-            if (r.Error == true) // set the conditions for the other bits
+            if (r.Error) // set the conditions for the other bits
             {
                 r.StartOfFrame = false;
                 r.EndOfFrame = true;

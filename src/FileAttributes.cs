@@ -82,17 +82,16 @@ namespace FenveZa.CommsServer
 
         public static FileAccessMode FromByte(byte B)
         {
-            FileAccessMode Mode = new FileAccessMode();
+            FileAccessMode accessMode = new FileAccessMode();
             if ((B & 0x80) != 0)
-                Mode.NonBlocking = true;
+                accessMode.NonBlocking = true;
             if ((B & 0x40) != 0)
-                Mode.Relative = true;
+                accessMode.Relative = true;
             // Only the low nibble is taken as the mode, so bits 0x10 and 0x20 are dropped on
             // decode.
-            int m = B & 0x0F;
-            Mode.Mode = (T_FILE_MODE)m;
+            accessMode.Mode = (T_FILE_MODE)(B & 0x0F);
             
-            return Mode;
+            return accessMode;
         }
     }
     #endregion // FileAccessMode

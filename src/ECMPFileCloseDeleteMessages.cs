@@ -123,7 +123,7 @@ namespace FenveZa.CommsServer
         /// <summary>
         /// The status of the request as a boolean value.
         /// </summary>
-        public bool OK { get { return (Status == T_FILE_STATUS.OK || ((int)Status >= 100 && (int)Status <= 127)); } }
+        public bool OK { get { return (Status == T_FILE_STATUS.OK || (Status >= T_FILE_STATUS.OK_PLATFORM_SPECIFIC_RANGE_START && Status <= T_FILE_STATUS.OK_PLATFORM_SPECIFIC_RANGE_END)); } }
         
         #endregion
     }
